@@ -208,6 +208,25 @@ internal static class Breed
         return Mathf.Clamp01((Now() - born) / (GrowMinutes * 60f));
     }
 
+    // A grown, tamed hare: Ready without the fed test.
+    internal static bool GrownHare(Character c)
+    {
+        ZNetView nv = Leash.View(c);
+        if (c == null || !IsHare(c) || c.IsDead() || !c.IsTamed() || nv == null || !nv.IsValid())
+            return false;
+        return Grown(nv.GetZDO()) >= 1f;
+    }
+
+    // Too many hares around to breed: the crowd count of Tick, this hare included.
+    internal static bool Full(Character c)
+    {
+        int around = 0;
+        foreach (Character o in Character.GetAllCharacters())
+            if (o != null && o != c && IsHare(o) && !o.IsDead() && Vector3.Distance(o.transform.position, c.transform.position) < GrowMinutes)
+                around++;
+        return around + 1 >= MaxHares;
+    }
+
     private static bool Ready(Character c)
     {
         ZNetView nv = Leash.View(c);
@@ -270,7 +289,7 @@ internal static class Breed
         SpawnBaby(at, home != Vector3.zero ? home : at);
     }
 
-    internal static void SpawnBaby(Vector3 at, Vector3 home, bool forceGlow = false)
+    internal static void SpawnBaby(Vector3 at, Vector3 home, bool forceGlow = false, bool grown = false)
     {
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Hare") : null;
         if (prefab == null)
@@ -288,7 +307,8 @@ internal static class Breed
         z.Set(ValKey, Random.Range(0.25f, 1.45f));
         if (forceGlow || Random.value < GlowChance)
             z.Set(GlowKey, 1);
-        z.Set(BornKey, Now());
+        // A grown one is born a whole growing time ago.
+        z.Set(BornKey, grown ? Now() - GrowMinutes * 60f : Now());
         // Marks the baby as haltered and tamed from birth.
         z.Set(Halter.Key, 1);
         c.SetTamed(true);
@@ -301,7 +321,7 @@ internal static class Breed
     /// Reuses the boar's love and birth effects. If the boar prefab is unavailable, nothing is
     /// shown.
     /// </summary>
-    private static void Effect(string field, Vector3 at)
+    internal static void Effect(string field, Vector3 at)
     {
         GameObject boar = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Boar") : null;
         Procreation p = boar != null ? boar.GetComponent<Procreation>() : null;

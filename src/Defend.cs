@@ -176,7 +176,7 @@ namespace Evremex
             public Vector3 From, BackTo;
         }
 
-        internal static bool Active(BaseAI ai, Character c, Vector3? post)
+        internal static bool Active(BaseAI ai, Character c, Vector3? post = null)
         {
             if (!Plugin.TamedDefend.Value || !(ai is MonsterAI) || c == null || !c.IsTamed()
                 || Sea.IsSeaMount(c) || !CanFight(c)) return false;

@@ -9,10 +9,7 @@ namespace Evremex {
   static partial class Drake {
     const int ElementFrost = 1, ElementFire = 2, ElementPoison = 3, ElementEarth = 4, ElementLigntning = 5;
 
-    const float BeamSeconds = 1f;
-    const float BeamTick = 0.1f;
     const float BeamSend = 1f / 15f;
-    const float BeamWidth = 0.35f;
     const float ErodeSeconds = 1f;
     const float StaffDamage = 1.1f;
 
@@ -369,7 +366,7 @@ namespace Evremex {
       if (_beamMask == 0)
         _beamMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "character",
           "character_net", "character_ghost", "character_noenv", "Water");
-      RaycastHit[] hits = Physics.SphereCastAll(from, BeamWidth, dir, BeamReach, _beamMask, QueryTriggerInteraction.Ignore);
+      RaycastHit[] hits = Physics.SphereCastAll(from, BeamRadius, dir, BeamReach, _beamMask, QueryTriggerInteraction.Ignore);
       float best = BeamReach; Vector3 at = from + dir * BeamReach;
       foreach (RaycastHit h in hits) {
         if (h.collider == null) continue;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using Common;
 using HarmonyLib;
 using UnityEngine;
 

@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace Evremex
 {
+    /// <summary>Which part of the drake a renderer paints.</summary>
+    internal enum DrakePart { Body, Eyes, Horns }
+
     // COLOURING THE DRAKE by its element: the mask blends the scale colour (where it is white) with the wing
     // colour (where it is black); eyes and horns take a single colour. Brightness comes from the source texture,
     // and a colour the palette leaves out keeps the source's own.

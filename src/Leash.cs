@@ -273,7 +273,7 @@ namespace Evremex
             nv.GetZDO().Set(FollowKey, 1);
         }
 
-        internal static void Release(Character c, bool calm)
+        internal static void Release(Character c, bool calm = false)
         {
             var nv = View(c);
             if (nv == null || !nv.IsValid()) return;

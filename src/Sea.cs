@@ -69,6 +69,19 @@ internal static class Sea
         return LastHarpooned.TryGetValue(c, out float t) && Time.time - t < 1.5f;
     }
 
+    // The harpoon lets go of a creature whose rope is now the lasso's, and it no longer counts as harpooned.
+    internal static void Unharpoon(Character c)
+    {
+        if (c == null) return;
+        LastHarpooned.Remove(c);
+        SEMan men = c.GetSEMan();
+        if (men == null) return;
+        foreach (StatusEffect se in men.GetStatusEffects().ToArray())
+        {
+            if (se is SE_Harpooned) men.RemoveStatusEffect(se.name.GetStableHashCode(), true);
+        }
+    }
+
     // The creature bobs under its own Y unless the swim depth says otherwise.
     private static readonly FieldInfo SwimDepth = AccessTools.Field(typeof(Character), "m_swimDepth");
 
