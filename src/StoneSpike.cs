@@ -94,7 +94,7 @@ internal class StoneSpike : MonoBehaviour
             }
         }
 
-        Rubble.Burst(at, axis, size, 12, terrain: true);
+        Rubble.Burst(at, axis, size, 12, earth: true);
         if (Plugin.DrakeEarthCrater.Value) Crater.Make(at, normal, size * 1.3f, true, true);
 
         // The earth rock's own hit effects, skipping any that are networked objects.
@@ -321,7 +321,7 @@ internal class StoneSpike : MonoBehaviour
         {
             _shook = true;
             // A smaller dust burst as it starts to sink.
-            Rubble.Burst(transform.position, Vector3.up, _size * 0.6f, 4, terrain: true);
+            Rubble.Burst(transform.position, Vector3.up, _size * 0.6f, 4, earth: true);
         }
         if (t >= 1.5f) Destroy(gameObject);
     }
