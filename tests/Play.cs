@@ -22,8 +22,14 @@ namespace Tests
         {
             System.Console.SetOut(_out);
             Game.Start(Root);
+            if (Evremex.Plugin.DetailedLog.Value) return;
             Evremex.Plugin.DetailedLog.Value = true;
+            Game.Start(Root);
+            StartLog = Said;
         }
+
+        /// <summary>What the first start printed: the plugin loading, and the first world with DetailedLog on.</summary>
+        protected static string StartLog { get; private set; }
 
         protected static Player Me => Player.m_localPlayer;
 
