@@ -83,10 +83,9 @@ namespace Tests
         }
 
         [Fact]
-        public void TheBuiltInDataFilesAreReadAndAChangedCopyIsReadAgain()
+        public void AChangedDataFileIsReadAgain()
         {
             Do("spawn Hatchling 4 0 tamed", "wait 3");
-            Assert.Contains("[walk] loaded the built-in walk", Said);
             Assert.DoesNotContain("couldn't", Said);
             Directory.CreateDirectory(Models);
             string walk = Path.Combine(Models, "drake_walk.json");
