@@ -133,8 +133,9 @@ public class Character : MonoBehaviour, Hoverable
         if (GetHealth() > health) SetHealth(health);
     }
 
+    // The stored maximum; SetupMaxHealth alone asks GetMaxHealthBase (which the mod patches and which may itself ask this).
     public float GetMaxHealth() =>
-        m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(s_maxHealthKey, GetMaxHealthBase()) : GetMaxHealthBase();
+        m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(s_maxHealthKey, m_health * m_level) : m_health * m_level;
 
     public float GetHealth() =>
         m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : GetMaxHealth();

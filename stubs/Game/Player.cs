@@ -48,6 +48,9 @@ public class Player : Humanoid
     private string m_attachAnimation = "";
     private bool m_crouching;
     private float m_teleportUntil = -1f;
+    private bool m_teleporting;
+    private Vector3 m_teleportTargetPos;
+    private Quaternion m_teleportTargetRot;
     private float m_lastHoldInteract;
     private Vector3 m_spawnPoint;
 
@@ -94,6 +97,7 @@ public class Player : Humanoid
     {
         if (this != m_localPlayer || IsDead()) return;
         float dt = Time.deltaTime;
+        UpdateTeleport();
         if (m_doodadController != null && !m_doodadController.IsValid()) StopDoodadControl();
         UpdateHover();
         if (TakeInput())
@@ -211,7 +215,7 @@ public class Player : Humanoid
     }
 
     // The first collider (not the player's own) along the look direction from the head, within reach, if it
-    // belongs to something that can be hovered, used or is a character.
+    // belongs to something that can be hovered, used, is a character, a building piece or a tree.
     private void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
         hover = null;
@@ -223,7 +227,8 @@ public class Player : Humanoid
         {
             if (hit.collider.GetComponentInParent<Player>() == this) continue;
             GameObject go = hit.collider.gameObject;
-            if (go.GetComponentInParent<Hoverable>() == null && go.GetComponentInParent<Interactable>() == null) return;
+            if (go.GetComponentInParent<Hoverable>() == null && go.GetComponentInParent<Interactable>() == null
+                && go.GetComponentInParent<Piece>() == null && go.GetComponentInParent<TreeBase>() == null) return;
             hover = go;
             hoverCreature = go.GetComponentInParent<Character>();
             return;
@@ -320,20 +325,30 @@ public class Player : Humanoid
 
     // ---- teleport ----
 
-    // The player is set there at once and counts as teleporting for a second after.
+    // TeleportTo only starts the trip: the player arrives on its next update and counts as teleporting for a
+    // second from the start.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
-        if (m_doodadController != null) StopDoodadControl();
-        if (m_attached) AttachStop();
-        transform.position = pos;
-        transform.rotation = rot;
-        SetLookDir(rot * Vector3.forward);
-        if (m_body != null) m_body.linearVelocity = Vector3.zero;
-        m_maxAirAltitude = pos.y;
+        m_teleporting = true;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
         m_teleportUntil = Time.time + 1f;
         return true;
+    }
+
+    private void UpdateTeleport()
+    {
+        if (!m_teleporting) return;
+        m_teleporting = false;
+        if (m_doodadController != null) StopDoodadControl();
+        if (m_attached) AttachStop();
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        SetLookDir(m_teleportTargetRot * Vector3.forward);
+        if (m_body != null) m_body.linearVelocity = Vector3.zero;
+        m_maxAirAltitude = m_teleportTargetPos.y;
     }
 
     public bool IsTeleporting() => Time.time < m_teleportUntil;

@@ -4,7 +4,7 @@
 //   collider (layer "terrain") for each. Biomes lie in bands along z (see Heightmap.FindBiome).
 //   Creatures: Boar (+Boar_piggy), Wolf (+Wolf_cub), Lox (+Lox_Calf), Deer, Hare, Seal (+Seal_Pup), Neck, Serpent, Troll,
 //   Hatchling. Items: the materials, foods, trophies, tools and creature weapons the mod names; the recipes for
-//   Hammer, Club, Torch, SaddleLox and SerpentStew. Pieces: piece_workbench, forge, blackforge, wood_pole,
+//   Hammer, Club, Torch, SaddleLox and SerpentStew. Shots: StaffFireball, StaffLightning, poison_spit_projectile. Pieces: piece_workbench, forge, blackforge, wood_pole,
 //   piece_chest_wood, piece_chest, CargoCrate, rug_straw, fire_pit, piece_cookingstation, portal_wood,
 //   dragoneggcup, and the tree Beech1. Effects: vfx_BloodHit, lightningAOE.
 //   The local player stands on the ground at the origin.
@@ -339,6 +339,10 @@ public static class World
         GameObject[] trollW = { Weapon("troll_throw", new HitData.DamageTypes { m_blunt = 60f }, "throw", rock),
                                 Weapon("troll_punch", new HitData.DamageTypes { m_blunt = 50f }, "attack") };
         GameObject[] drakeW = { Weapon("hatchling_spit_cold", new HitData.DamageTypes { m_frost = 20f }, "attack", cold) };
+        // Staffs and a spit whose shots the drakes' other elements borrow.
+        Weapon("StaffFireball", new HitData.DamageTypes { m_fire = 40f }, "staff_fireball", Projectile("staff_fireball_projectile", Red));
+        Weapon("StaffLightning", new HitData.DamageTypes { m_lightning = 30f }, "staff_lightning", Projectile("staff_lightning_projectile", Yellow));
+        Projectile("poison_spit_projectile", Green);
 
         // Pieces and the hammer that builds them.
         GameObject bench = PieceTemplate("piece_workbench", "Workbench", new Vector3(2f, 1f, 1f), wood, ("Wood", 10));
@@ -477,6 +481,7 @@ public static class World
         visual.transform.SetParent(root, false);
         Animator an = visual.AddComponent<Animator>();
         an.parameters = parameters;
+        an.Play("Movement");   // the controller's entry state: one locomotion state, blended by forward_speed
         Transform Bone(Transform parent, string name, Vector3 at)
         {
             GameObject b = new GameObject(name);
@@ -495,8 +500,13 @@ public static class World
         Bone(hips, "RightUpLeg", new Vector3(0.1f, 0f, 0f));
         Bone(spine2, "LeftHand", new Vector3(-0.3f, 0f, 0.2f));
         Bone(spine2, "RightHand", new Vector3(0.3f, 0f, 0.2f));
-        Look(visual.transform, "body", PrimitiveType.Sphere, new Vector3(0f, height * 0.5f, 0f),
+        GameObject body = Look(visual.transform, "body", PrimitiveType.Sphere, new Vector3(0f, height * 0.5f, 0f),
             new Vector3(height * 0.6f, height * 0.8f, height), color);
+        // The body's skin texture, in its colour (the mod's recolouring reads it).
+        Texture2D skin = new Texture2D(8, 8, TextureFormat.RGBA32, false) { name = "skin" };
+        for (int i = 0; i < 64; i++) skin.SetPixel(i % 8, i / 8, color);
+        skin.Apply();
+        body.GetComponent<MeshRenderer>().sharedMaterial.mainTexture = skin;
         return an;
     }
 
