@@ -62,7 +62,7 @@ namespace Evremex
         // tamed-creature AI. When neither the drake nor the player is at sea it hands back
         // to normal control immediately.
         [HarmonyPrefix]
-        [HarmonyPriority(Priority.Last)]
+        [HarmonyPriority(Priority.First)]
         [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI))]
         static bool Follow(MonsterAI __instance, float dt,
             Character ___m_character, ZNetView ___m_nview, ref bool __result)
