@@ -339,10 +339,6 @@ public static class World
         GameObject[] trollW = { Weapon("troll_throw", new HitData.DamageTypes { m_blunt = 60f }, "throw", rock),
                                 Weapon("troll_punch", new HitData.DamageTypes { m_blunt = 50f }, "attack") };
         GameObject[] drakeW = { Weapon("hatchling_spit_cold", new HitData.DamageTypes { m_frost = 20f }, "attack", cold) };
-        // Staffs and a spit whose shots the drakes' other elements borrow.
-        Weapon("StaffFireball", new HitData.DamageTypes { m_fire = 40f }, "staff_fireball", Projectile("staff_fireball_projectile", Red));
-        Weapon("StaffLightning", new HitData.DamageTypes { m_lightning = 30f }, "staff_lightning", Projectile("staff_lightning_projectile", Yellow));
-        Projectile("poison_spit_projectile", Green);
 
         // Pieces and the hammer that builds them.
         GameObject bench = PieceTemplate("piece_workbench", "Workbench", new Vector3(2f, 1f, 1f), wood, ("Wood", 10));
@@ -437,6 +433,11 @@ public static class World
 
         // Creatures.
         Creatures(boarW, wolfW, loxW, neckW, serpentW, trollW, drakeW);
+
+        // Staffs and a spit whose shots the drakes' other elements borrow.
+        Weapon("StaffFireball", new HitData.DamageTypes { m_fire = 40f }, "staff_fireball", Projectile("staff_fireball_projectile", Red));
+        Weapon("StaffLightning", new HitData.DamageTypes { m_lightning = 30f }, "staff_lightning", Projectile("staff_lightning_projectile", Yellow));
+        Projectile("poison_spit_projectile", Green);
     }
 
     // ---- creatures ----
