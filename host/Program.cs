@@ -117,6 +117,7 @@ namespace Host
         {
             Vector3 at = Player.m_localPlayer.transform.position;
             return UnityEngine.Object.FindObjectsOfType<ZNetView>()
+                .Where(v => v.IsValid())
                 .Select(v => v.gameObject)
                 .Where(g => Utils.GetPrefabName(g) == prefab)
                 .OrderBy(g => Vector3.Distance(g.transform.position, at))

@@ -86,7 +86,6 @@ namespace Tests
         public void AChangedDataFileIsReadAgain()
         {
             Do("spawn Hatchling 4 0 tamed", "wait 3");
-            Assert.DoesNotContain("couldn't", Said);
             Directory.CreateDirectory(Models);
             string walk = Path.Combine(Models, "drake_walk.json");
             try

@@ -21,6 +21,7 @@ namespace Tests
         protected Play()
         {
             System.Console.SetOut(_out);
+            UnityEngine.Random.InitState(7);
             Game.Start(Root);
             if (Evremex.Plugin.DetailedLog.Value) return;
             Evremex.Plugin.DetailedLog.Value = true;

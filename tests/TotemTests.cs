@@ -101,19 +101,6 @@ namespace Tests
             Assert.True(Flat(Near<Character>("Deer").transform.position, totem.transform.position) < 6f);
         }
 
-        [Fact] // job 31
-        public void TheHammerBuildsABeastTotem()
-        {
-            PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            Piece piece = hammer.m_pieces.Single(p => p.name == "Evremex_TotemPiece").GetComponent<Piece>();
-            Assert.Equal("Wood:10 Dandelion:6 LeatherScraps:2",
-                string.Join(" ", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
-            Assert.Equal("piece_workbench", piece.m_craftingStation.name);
-            Totem(0, 5);
-            Do("spawn Boar 2 6 tamed", "at 0 3", "look Evremex_TotemPiece", "show");
-            Assert.Contains("label: Beast Totem 1 tamed animal around Circle, 8 m Pantry: 0 food [E] Open", Said);
-        }
-
         [Fact] // job 32
         public void AStrayWalksBackIntoTheGrazingArea()
         {

@@ -3,7 +3,9 @@
 // Shift run) into SetMouseLook and SetControls each frame. Player.Update (local player only) finds the hovered
 // object with a ray along the look direction, and handles Use (E: interact, hold E repeats; with Left Shift =
 // alt; E while riding or sitting gets off), Hide (R) and the hotbar keys 1-8 (the n-th item of the
-// inventory). Messages go to MessageHud (printed "[message] text"). Only what the mod uses.
+// inventory). Messages go to MessageHud (printed "[message] text"). With a build tool (the Hammer) in hand, Mouse1
+// opens its build menu (GUI buttons), the chosen piece's placement ghost stands at the aimed point and Mouse0 places
+// it (see UpdatePlacement). Only what the mod uses.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -40,6 +42,10 @@ public class Player : Humanoid
     private HashSet<string> m_shownTutorials = new HashSet<string>();
     private HashSet<string> m_uniques = new HashSet<string>();
     private GameObject m_placementGhost;
+    public float m_maxPlaceDistance = 8f;
+    private Piece m_buildPiece;
+    private bool m_buildMenu;
+    private int m_placeMask;
     private float m_maxAirAltitude;
     private IDoodadController m_doodadController;
     private bool m_attached;
@@ -59,6 +65,7 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_autoPickupMask = LayerMask.GetMask("item");
+        m_placeMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
         m_spawnPoint = transform.position;
         if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(s_playerID, 0L) == 0L)
             m_nview.GetZDO().Set(s_playerID, s_nextPlayerID++);
@@ -100,6 +107,7 @@ public class Player : Humanoid
         UpdateTeleport();
         if (m_doodadController != null && !m_doodadController.IsValid()) StopDoodadControl();
         UpdateHover();
+        UpdatePlacement(TakeInput());
         if (TakeInput())
         {
             bool alt = ZInput.GetButton("AltPlace");
@@ -199,6 +207,7 @@ public class Player : Humanoid
             m_zanim.SetBool("blocking", blockHold);
         }
         if (jump) Jump();
+        if (InPlaceMode()) return; // the mouse buttons build (UpdatePlacement)
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
     }
@@ -322,6 +331,117 @@ public class Player : Humanoid
     public bool InPlaceMode() => m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
 
     public bool InCutscene() => false;
+
+    // ---- building ----
+
+    // Out of place mode the ghost goes. In it, Mouse1 opens and closes the build menu (OnGUI); the ghost stands where
+    // the look ray from the head meets something within m_maxPlaceDistance, else on the ground under the ray's end;
+    // Mouse0 (menu closed) places the piece there.
+    private void UpdatePlacement(bool takeInput)
+    {
+        if (!InPlaceMode())
+        {
+            m_buildMenu = false;
+            m_buildPiece = null;
+            if (m_placementGhost != null) SetupPlacementGhost();
+            return;
+        }
+        if (takeInput && ZInput.GetButtonDown("SecondaryAttack")) m_buildMenu = !m_buildMenu;
+        if (m_placementGhost == null) return;
+        bool aimed = PlacePoint(out Vector3 point);
+        m_placementGhost.SetActive(aimed);
+        if (!aimed) return;
+        m_placementGhost.transform.position = point;
+        m_placementGhost.transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
+        if (takeInput && !m_buildMenu && ZInput.GetButtonDown("Attack")) PlacePiece(m_buildPiece, point, m_placementGhost.transform.rotation);
+    }
+
+    private bool PlacePoint(out Vector3 point)
+    {
+        Vector3 from = GetHeadPoint();
+        RaycastHit[] hits = Physics.RaycastAll(from, m_lookDir, m_maxPlaceDistance, m_placeMask, QueryTriggerInteraction.Ignore);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        foreach (RaycastHit hit in hits)
+        {
+            if (hit.collider.GetComponentInParent<Player>() == this) continue;
+            point = hit.point;
+            return true;
+        }
+        bool ground = Physics.Raycast(from + m_lookDir * m_maxPlaceDistance, Vector3.down, out RaycastHit under,
+            2f * m_maxPlaceDistance, m_placeMask, QueryTriggerInteraction.Ignore);
+        point = ground ? under.point : Vector3.zero;
+        return ground;
+    }
+
+    // A copy of the chosen piece that wakes without a ZDO and with its colliders off.
+    private void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) Destroy(m_placementGhost);
+        m_placementGhost = null;
+        if (m_buildPiece == null) return;
+        ZNetView.m_forceDisableInit = true;
+        m_placementGhost = Instantiate(m_buildPiece.gameObject, transform.position, Quaternion.identity);
+        ZNetView.m_forceDisableInit = false;
+        m_placementGhost.name = m_buildPiece.gameObject.name;
+        foreach (Collider c in m_placementGhost.GetComponentsInChildren<Collider>(true)) c.enabled = false;
+        m_placementGhost.SetActive(false);
+    }
+
+    // Needs a station of the piece's station name within 20 m, and its resources (taken from the inventory).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot)
+    {
+        CraftingStation station = piece.m_craftingStation;
+        if (station != null && !Array.Exists(FindObjectsOfType<CraftingStation>(), s => s.m_name == station.m_name
+            && s.GetComponent<ZNetView>() != null && s.GetComponent<ZNetView>().IsValid() && Vector3.Distance(s.transform.position, pos) <= 20f))
+        {
+            Message(MessageHud.MessageType.Center, "Requires " + station.m_name + " nearby");
+            return false;
+        }
+        var missing = new List<string>();
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            int have = req.m_resItem != null ? m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) : 0;
+            if (req.m_resItem != null && have < req.m_amount) missing.Add(req.m_resItem.m_itemData.m_shared.m_name + " " + have + "/" + req.m_amount);
+        }
+        if (missing.Count > 0)
+        {
+            Message(MessageHud.MessageType.Center, "Missing: " + string.Join(", ", missing));
+            return false;
+        }
+        foreach (Piece.Requirement req in piece.m_resources)
+            if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+        Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());
+        return true;
+    }
+
+    // The build menu: a button for each piece of the tool's table; the chosen piece with its cost while placing.
+    private void OnGUI()
+    {
+        if (this != m_localPlayer || !InPlaceMode() || Hud.IsUserHidden()) return;
+        if (m_buildPiece != null)
+        {
+            var cost = new List<string>();
+            foreach (Piece.Requirement req in m_buildPiece.m_resources)
+                if (req.m_resItem != null) cost.Add(req.m_resItem.m_itemData.m_shared.m_name + " " + req.m_amount);
+            string station = m_buildPiece.m_craftingStation != null ? " (" + m_buildPiece.m_craftingStation.m_name + ")" : "";
+            GUI.Label(new Rect(10f, Screen.height - 60f, 600f, 30f),
+                Localization.instance.Localize(m_buildPiece.m_name + ": " + string.Join(", ", cost) + station), GUI.skin.label);
+        }
+        if (!m_buildMenu) return;
+        GUILayout.BeginArea(new Rect(Screen.width * 0.5f - 150f, Screen.height * 0.2f, 300f, 600f));
+        GUILayout.Label("Build", GUI.skin.label);
+        foreach (GameObject go in m_rightItem.m_shared.m_buildPieces.m_pieces)
+        {
+            Piece piece = go != null ? go.GetComponent<Piece>() : null;
+            if (piece == null || !GUILayout.Button(Localization.instance.Localize(piece.m_name), GUI.skin.button)) continue;
+            m_buildPiece = piece;
+            m_buildMenu = false;
+            SetupPlacementGhost();
+            break;
+        }
+        GUILayout.EndArea();
+    }
 
     // ---- teleport ----
 

@@ -2,12 +2,14 @@
 // game wakes them, with the least content the mod's jobs touch, all with plain made-up values.
 //   Land: flat ground at y = 31 where x < 200, sea beyond (floor at y = 20, water level 30); one terrain
 //   collider (layer "terrain") for each. Biomes lie in bands along z (see Heightmap.FindBiome).
-//   Creatures: Boar (+Boar_piggy), Wolf (+Wolf_cub), Lox (+Lox_Calf), Deer, Hare, Seal (+Seal_Pup), Neck, Serpent, Troll,
+//   Creatures: Boar (+Boar_piggy), Wolf (+Wolf_cub), Lox (+Lox_Calf), Deer, Hare, Seal (+Seal_Pup), Neck, Serpent, Troll, Asksvin,
 //   Hatchling. Items: the materials, foods, trophies, tools and creature weapons the mod names; the recipes for
 //   Hammer, Club, Torch, SaddleLox and SerpentStew. Shots: StaffFireball, StaffLightning, poison_spit_projectile. Pieces: piece_workbench, forge, blackforge, wood_pole,
 //   piece_chest_wood, piece_chest, CargoCrate, rug_straw, fire_pit, piece_cookingstation, portal_wood,
 //   dragoneggcup, and the tree Beech1. Effects: vfx_BloodHit, lightningAOE.
 //   The local player stands on the ground at the origin.
+//   The prefabs (creatures, items, pieces, effects) are built once a process under an inactive holder kept through
+//   world changes, as the game's assets are; each world gets fresh ZNetScene/ObjectDB registries listing them.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -54,7 +56,7 @@ public static class World
         Terrain("SeaFloor", ZoneSystem.Coast, 3000f, ZoneSystem.SeaFloorHeight);
 
         Words();
-        BuildContent();
+        if (s_prefabs == null) BuildContent();
 
         // The registries get their content before they wake, as scene objects do.
         GameObject sceneGo = new GameObject("_ZNetScene");
@@ -98,10 +100,6 @@ public static class World
         EffectArea.ClearAll();
         TeleportWorld.ClearAll();
         Player.m_localPlayer = null;
-        s_items.Clear();
-        s_scene.Clear();
-        s_recipes.Clear();
-        s_prefabs = null;
     }
 
     private static long NewUID() => new System.Random().NextInt64(1L, long.MaxValue);
@@ -143,6 +141,7 @@ public static class World
         {
             s_prefabs = new GameObject("_WorldPrefabs");
             s_prefabs.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(s_prefabs);
         }
         GameObject go = new GameObject(name);
         go.transform.SetParent(s_prefabs.transform, false);
@@ -615,6 +614,11 @@ public static class World
         Drops(serpent, "SerpentMeat", "TrophySerpent");
         Character troll = Creature("Troll", "Troll", true, true, monsters, 600f, 4.5f, 1f, new Color(0.3f, 0.4f, 0.6f), trollW);
         Drops(troll, "TrollHide", "TrophyTroll");
+        GameObject[] asksvinW = { Weapon("asksvin_bite", new HitData.DamageTypes { m_slash = 30f }, "attack"),
+                                  Weapon("asksvin_tail", new HitData.DamageTypes { m_blunt = 45f }, "attack") };
+        Character asksvin = Creature("Asksvin", "Asksvin", true, true, Character.Faction.PlainsMonsters, 350f, 2f, 0.6f,
+            new Color(0.35f, 0.3f, 0.25f), asksvinW);
+        asksvin.gameObject.AddComponent<Tameable>();
         Character drake = Creature("Hatchling", "Drake", true, true, Character.Faction.MountainMonsters, 100f, 1.4f, 0.6f, Color.white, drakeW);
         drake.m_flySlowSpeed = 5f;
         drake.m_flyFastSpeed = 12f;

@@ -211,10 +211,13 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash) => CreateNewZDO(s_sessionID, position, prefabHash);
+
+    // A ZDO as the peer peerID made it: its id and its owner are that peer's.
+    internal ZDO CreateNewZDO(long peerID, Vector3 position, int prefabHash)
     {
-        ZDO zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), position);
-        zdo.SetOwner(s_sessionID);
+        ZDO zdo = new ZDO(new ZDOID(peerID, m_nextUid++), position);
+        zdo.SetOwner(peerID);
         zdo.SetPrefab(prefabHash);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
@@ -459,7 +462,18 @@ public class ZRoutedRpc
     {
         // Only this machine is connected: a call for another peer id reaches nobody.
         if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID()) return;
-        if (m_functions.TryGetValue(methodName, out RpcMethod m)) m.Invoke(ZNet.GetUID(), parameters);
+        if (m_functions.TryGetValue(methodName, out RpcMethod m)) m.Invoke(m_sender != 0L ? m_sender : ZNet.GetUID(), parameters);
+    }
+
+    // The peer the calls being sent come from: this machine, unless SendAs stands in for another one.
+    private long m_sender;
+
+    // Stand-in helper for tests: the routed calls `send` makes arrive here as if another peer's machine sent them.
+    public void SendAs(long peerID, Action send)
+    {
+        m_sender = peerID;
+        try { send(); }
+        finally { m_sender = 0L; }
     }
 }
 
@@ -471,6 +485,9 @@ public class ZNetView : MonoBehaviour
     // A ZDO for the next ZNetView that wakes (set by ZNetScene.CreateObject).
     internal static ZDO m_initZDO;
 
+    // While set, a waking ZNetView gets no ZDO (a placement ghost).
+    public static bool m_forceDisableInit;
+
     public bool m_persistent;
 
     private ZDO m_zdo;
@@ -478,7 +495,7 @@ public class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        if (ZDOMan.instance == null) return;
+        if (ZDOMan.instance == null || m_forceDisableInit) return;
         if (m_initZDO != null)
         {
             m_zdo = m_initZDO;
@@ -606,6 +623,16 @@ public class ZNetScene : MonoBehaviour
         if (prefab == null) return null;
         ZNetView.m_initZDO = zdo;
         GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        ZNetView.m_initZDO = null;
+        return go;
+    }
+
+    // Stand-in helper for tests: a copy of an object as another peer made it (its ZDO's id and owner are that
+    // peer's), as another player's character stands on this machine.
+    public GameObject CopyFromPeer(GameObject original, long peerID, Vector3 position)
+    {
+        ZNetView.m_initZDO = ZDOMan.instance.CreateNewZDO(peerID, position, ZNetView.PrefabName(original).GetStableHashCode());
+        GameObject go = UnityEngine.Object.Instantiate(original, position, Quaternion.identity);
         ZNetView.m_initZDO = null;
         return go;
     }
