@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -13,10 +15,27 @@ namespace Tests
 
         private static float LegX(GameObject drake) => Bone(drake, "LeftUpLeg").localRotation.x;
 
+        private static readonly System.Type Walk = typeof(Evremex.Plugin).Assembly.GetType("Evremex.DrakeWalk");
+        private static object WalkField(string name) => Walk.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        /// <summary>
+        /// The mod looks at the walk file every 2 s of game time (while a tamed drake is about), on a worker thread that runs
+        /// in real time: plays until a look begun after now is over and its answer is taken in, however slow the worker is.
+        /// </summary>
+        internal static void LetTheWalkFileBeRead()
+        {
+            SpinWait.SpinUntil(() => !(bool)WalkField("_busy"), 5000);              // a look begun before now is over
+            object next = WalkField("_nextCheck");
+            for (int i = 0; i < 150 && WalkField("_nextCheck").Equals(next); i++) EngineDriver.Frame();   // a new look begins
+            SpinWait.SpinUntil(() => !(bool)WalkField("_busy"), 5000);
+            EngineDriver.Frame();                                                    // its answer is taken in
+        }
+
         [Fact] // drake_walk.json and drake_collision.json: the walk's frames turn the legs and arms of a walking drake
         public void TheDrakeWalksByTheCycleOfTheBuiltInWalk()
         {
             Do("spawn Hatchling 4 0 tamed", "wait 2.5");
+            LetTheWalkFileBeRead();     // the built-in walk is read on a worker, when no file is on disk
             GameObject drake = Host.Game.Nearest("Hatchling");
             // drake_collision.json: its body capsule, and a hit shape on the head.
             Assert.Equal(0.45f, drake.GetComponent<CapsuleCollider>().radius);
@@ -48,14 +67,14 @@ namespace Tests
             try
             {
                 File.WriteAllText(walk, "{\"frames\": [{\"q\": [0,0,0,1]}]}");
-                Do("wait 4.5");
+                LetTheWalkFileBeRead();
                 Zdo("Hatchling").Set(Evremex.Home.HomeKey, World.Ground(30, 0));
                 for (int i = 0; i < 10; i++) { Do("wait 0.05"); still.Add(LegX(drake)); }
             }
             finally { File.Delete(walk); }
             Assert.Contains("drake_walk.json has no frames or bones (1 frames, 0 bones)", Said);
             Assert.Single(still.Distinct());
-            Do("wait 2.5");
+            LetTheWalkFileBeRead();
             var moving = new List<float>();
             for (int i = 0; i < 10; i++) { Do("wait 0.05"); moving.Add(LegX(drake)); }
             Assert.True(moving.Distinct().Count() > 5);

@@ -12,19 +12,6 @@ namespace Tests
     {
         private static readonly Type Drake = typeof(Evremex.Plugin).Assembly.GetType("Evremex.Drake");
 
-        /// <summary>
-        /// Each test's world makes its prefabs anew, while the mod keeps the shots it found (and the state of an attack cut
-        /// short) in statics for the whole run, as it may in the game, whose prefabs live as long as the process. So they go.
-        /// </summary>
-        public DrakeAttackTests()
-        {
-            const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
-            ((System.Collections.IDictionary)Drake.GetField("Shots", S).GetValue(null)).Clear();
-            foreach (var (name, value) in new (string, object)[] { ("_strikeLooked", false), ("_strike", null), ("_nextShot", 0f),
-                ("_pending", null), ("_burstLeft", 0), ("_queuedC", null), ("_beamOwner", null), ("_chargeStart", -1f) })
-                Drake.GetField(name, S).SetValue(null, value);
-        }
-
         /// <summary>A grown drake of the element from the console, saddled and ridden.</summary>
         private Character Ride(string element)
         {
@@ -76,6 +63,7 @@ namespace Tests
         {
             Ride("lightning");
             Do("spawn Troll 0 24", "press Mouse0", "wait 0.2");
+            Near<MonsterAI>("Troll").enabled = false;   // it only stands as the target: a hit troll may throw at the rider and kill him
             Assert.Contains("Hold the right mouse button to aim", Said);
             float full = Air;
             Attack("Troll", 1.3f);

@@ -91,10 +91,10 @@ namespace Tests
             try
             {
                 File.WriteAllText(walk, "{\"metresPerCycle\": 3, \"bones\": [\"Hips\"], \"frames\": [{\"q\": [0,0,0,1]}, {\"q\": [0,0.1,0,0.995]}]}");
-                Do("wait 3");
+                DataFileTests.LetTheWalkFileBeRead();
                 Assert.Contains("[walk] loaded 2 frames, 1 bones, 3.0 m a cycle", Said);
             }
-            finally { File.Delete(walk); }
+            finally { File.Delete(walk); DataFileTests.LetTheWalkFileBeRead(); }   // the built-in walk is back for the next test
         }
 
         [Fact]

@@ -90,7 +90,7 @@ public static class World
         SpawnPlayer();
     }
 
-    // Ends the world: every object goes (a fresh engine scene) and the game's singletons with it.
+    // Ends the world: every scene object goes (a fresh engine scene; the prefabs stay) and the game's singletons with it.
     public static void Destroy()
     {
         EngineDriver.Reset();

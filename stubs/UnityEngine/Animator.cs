@@ -170,12 +170,14 @@ namespace UnityEngine
             };
         }
 
-        // Game time passed since the last look, while enabled and active, runs the state at the current speed.
+        // Game time passed since the last look, while enabled and active, runs the state at the current speed. An inactive
+        // one (a prefab's) holds no clock, so a copy of it starts its state when it is first looked at, not at the prefab's.
         private void CatchUp()
         {
             float now = Time.time;
-            if (_clock >= 0f && enabled && gameObject.activeInHierarchy) _stateTime += (now - _clock) * m_Speed;
-            _clock = now;
+            bool running = enabled && gameObject.activeInHierarchy;
+            if (_clock >= 0f && running) _stateTime += (now - _clock) * m_Speed;
+            _clock = running ? now : -1f;
         }
     }
 }
