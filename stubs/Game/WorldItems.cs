@@ -79,7 +79,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
         // The item drops as the database's prefab of this name (a copy's own reference would point at itself).
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(ZNetView.PrefabName(gameObject)) : null;
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab != null) m_itemData.m_dropPrefab = prefab;
         if (m_nview == null || !m_nview.IsValid()) return;
         // A fresh ZDO gets this item's data; a ZDO that already holds an item gives it back.

@@ -123,7 +123,7 @@ public class SpawnSystem : MonoBehaviour
         bool procreationOnly = false)
     {
         if (prefab == null || ZNetScene.instance == null) return 0;
-        int hash = ZNetView.PrefabName(prefab).GetStableHashCode();
+        int hash = Utils.GetPrefabName(prefab).GetStableHashCode();
         int n = 0;
         foreach (ZNetView view in ZNetScene.instance.Instances())
         {

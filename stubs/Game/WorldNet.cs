@@ -505,7 +505,7 @@ public class ZNetView : MonoBehaviour
         }
         else
         {
-            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, PrefabName(gameObject).GetStableHashCode());
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
             m_zdo.SetRotation(transform.rotation);
         }
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
@@ -524,16 +524,6 @@ public class ZNetView : MonoBehaviour
     private void OnDestroy()
     {
         if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(m_zdo, this);
-    }
-
-    internal static string PrefabName(GameObject go)
-    {
-        string name = go.name;
-        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
-        if (clone >= 0) name = name.Substring(0, clone);
-        int space = name.IndexOf(" (", StringComparison.Ordinal);
-        if (space >= 0) name = name.Substring(0, space);
-        return name;
     }
 
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
@@ -602,7 +592,7 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
 
-    public int GetPrefabHash(GameObject go) => ZNetView.PrefabName(go).GetStableHashCode();
+    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     public GameObject FindInstance(ZDOID id)
     {
@@ -631,7 +621,7 @@ public class ZNetScene : MonoBehaviour
     // peer's), as another player's character stands on this machine.
     public GameObject CopyFromPeer(GameObject original, long peerID, Vector3 position)
     {
-        ZNetView.m_initZDO = ZDOMan.instance.CreateNewZDO(peerID, position, ZNetView.PrefabName(original).GetStableHashCode());
+        ZNetView.m_initZDO = ZDOMan.instance.CreateNewZDO(peerID, position, Utils.GetPrefabName(original).GetStableHashCode());
         GameObject go = UnityEngine.Object.Instantiate(original, position, Quaternion.identity);
         ZNetView.m_initZDO = null;
         return go;
