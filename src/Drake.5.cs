@@ -233,6 +233,7 @@ namespace Evremex
             Vector3 aim = AimPoint(c, rider);
             if (el == Lightning) { DrawLightning(c, aim, s); return; }
             if (el == Earth) { DrawSpike(c, aim); return; }
+            if (el == Poison) { DrawSpray(c, aim, s); return; }
             // Beam elements get no foe marker.
             Character foe = UsesBeam(el) ? null : FoeFor(c, aim, el, s);
             if (foe != null) MarkFoe(foe);

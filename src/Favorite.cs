@@ -231,6 +231,16 @@ namespace Evremex
             if (!CanBeFavorite(c))
                 return;
             var nv = Leash.View(c);
+            var z = nv.GetZDO();
+            var owner = z.GetLong(FavOwnerKey, 0L);
+            if (owner != 0 && owner != p.GetPlayerID())
+            {
+                var ownerName = z.GetString(FavOwnerNameKey, "");
+                p.Message(MessageHud.MessageType.Center, name + " is already " +
+                    (ownerName.Length > 0 ? ownerName + "'s" : "another player's") + " favorite mount.");
+                return;
+            }
+
             string movedAway = null;
             if (Stored(p))
             {
@@ -254,16 +264,6 @@ namespace Evremex
                         PerKind(list, stored.Prefab) + "/" + StableMax + " of its kind)");
                 }
                 SetStored(p, false);
-            }
-
-            var z = nv.GetZDO();
-            var owner = z.GetLong(FavOwnerKey, 0L);
-            if (owner != 0 && owner != p.GetPlayerID())
-            {
-                var ownerName = z.GetString(FavOwnerNameKey, "");
-                p.Message(MessageHud.MessageType.Center, name + " is already " +
-                    (ownerName.Length > 0 ? ownerName + "'s" : "another player's") + " favorite mount.");
-                return;
             }
 
             var id = z.GetLong(IdKey, 0L);

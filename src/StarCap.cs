@@ -74,7 +74,17 @@ namespace Evremex
         private static void CapTamed(Tameable __instance)
         {
             // A Tameable without a Character is ignored.
-            Character c = __instance != null ? __instance.GetComponent<Character>() : null;
+            CapSetTamed(__instance != null ? __instance.GetComponent<Character>() : null);
+        }
+
+        /// <summary>
+        /// The halter tames an animal without a Tameable (deer, hare, sea mounts) by SetTamed alone.
+        /// </summary>
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(Character), "SetTamed")]
+        private static void CapSetTamed(Character __instance)
+        {
+            Character c = __instance;
             if (!Plugin.Enabled.Value || !On || c == null || c.GetLevel() <= MaxLevel || !Tamed(c)) return;
             ZNetView view = Leash.View(c);
             if (!view.IsOwner()) return;

@@ -71,7 +71,8 @@ namespace Evremex
                 case Heightmap.Biome.Mistlands: byBiome = 5; break;
                 default:                        byBiome = 1; break;
             }
-            float hp = c.GetMaxHealth();
+            // Its own base health, as OfPrefab weighs a prefab: the health Toughness gives a tame doesn't count.
+            float hp = c.m_health;
             // Health alone tops out at 4, and only the biome reaches 5. A 250 hp creature rates
             // max(1, 3) = 3 in the Meadows, but 5 in the Mistlands.
             int byHealth = hp >= 600f ? 4 : hp >= 200f ? 3 : hp >= 60f ? 2 : 1;

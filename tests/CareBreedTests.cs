@@ -105,6 +105,18 @@ namespace Tests
             Assert.Equal(1000f, Near<Character>("Lox").GetMaxHealth());
         }
 
+        [Fact]
+        public void AnUnlistedKindKeepsItsTierWhenItLoadsAgain()
+        {
+            Do("spawn Seal_Pup 3 0 tamed");
+            ZDO z = Zdo("Seal_Pup");
+            UnityEngine.Object.Destroy(Host.Game.Nearest("Seal_Pup"));
+            Do("wait 0.1");
+            ZNetScene.instance.CreateObject(z);    // the zone loads again
+            Do("wait 0.1");
+            Assert.Equal(120f, Near<Character>("Seal_Pup").GetMaxHealth());
+        }
+
         // ---- 41. Tamed animals spare buildings ----
 
         [Fact]

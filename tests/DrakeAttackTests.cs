@@ -243,6 +243,14 @@ namespace Tests
         }
 
         [Fact]
+        public void PoisonAimMarksTheSprayArea()
+        {
+            Ride("poison");
+            Do("spawn Troll 0 12", "look Troll", "hold Mouse1", "wait 0.3");
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<LineRenderer>(), l => l.enabled && l.loop && l.positionCount == 12);
+        }
+
+        [Fact]
         public void TooManyDrakesNearTheNestLayNoEgg()
         {
             World.Spawn("rug_straw", 0f, 6f);

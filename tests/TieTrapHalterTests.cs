@@ -293,13 +293,15 @@ namespace Tests
             finally { Evremex.Plugin.TwoStarLimit.Value = true; }
         }
 
-        [Fact]
-        public void AHalterOnAFourStarAnimalBringsItDownToTwoStars()
+        [Theory]
+        [InlineData("Boar")]    // tamed through its Tameable
+        [InlineData("Deer")]    // no Tameable: the halter sets it tamed
+        public void AHalterOnAFourStarAnimalBringsItDownToTwoStars(string prefab)
         {
-            Character boar = Caught("Boar", " stars 4");
-            Do("look Boar", "press Alpha1", "wait 1.5");
-            Assert.True(boar.IsTamed());
-            Assert.Equal(3, boar.GetLevel());
+            Character animal = Caught(prefab, " stars 4");
+            Do("look " + prefab, "press Alpha1", "wait 1.5");
+            Assert.True(animal.IsTamed());
+            Assert.Equal(3, animal.GetLevel());
         }
     }
 }

@@ -226,6 +226,21 @@ namespace Tests
             Assert.DoesNotContain(Me.m_customData.Keys, k => k.StartsWith("Evremex_favorite_"));
         }
 
+        [Fact] // job 27: another player's animal refused, the stored favourite stays where it rests
+        public void AClaimedAnimalLeavesTheStoredFavouriteAsItWas()
+        {
+            Totem(0, 5);
+            Favourite(2, 6);
+            OpenTotem(0, 5);
+            Do("click Store", "wait 3", "press Escape", "give Evremex_Saddle", "spawn Deer 4 20 tamed", "at 1 20", "look Deer", "press Alpha1");
+            Zdo("Deer").Set("Evremex_favOwner", 42L);
+            Zdo("Deer").Set("Evremex_favOwnerName", "Bob");
+            Do("press U", "wait 0.2", "click Yes", "wait 0.2");
+            Assert.Contains("Deer is already Bob's favorite mount.", Said);
+            Do("press U", "wait 0.2");
+            Assert.Contains("Deer rests inside a Beast Totem: press E on a totem to take it out.", Said);
+        }
+
         [Fact] // job 27: a second favourite replaces the first only after Yes
         public void ASecondFavouriteAsksFirst()
         {
