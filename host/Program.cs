@@ -5,8 +5,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace Host
@@ -67,10 +69,14 @@ namespace Host
                     if (item == null) throw new ArgumentException("no item " + w[1]);
                     p.GetInventory().AddItem(item, w.Length > 2 ? int.Parse(w[2]) : 1);
                     break;
-                case "equip":
-                    ItemDrop.ItemData held = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == w[1]);
-                    if (held == null) throw new ArgumentException("no " + w[1] + " in the inventory");
-                    p.EquipItem(held);
+                case "equip": p.EquipItem(Held(w[1])); break;
+                case "put":
+                    Container open = InventoryGui.IsVisible() ? InventoryGui.instance.CurrentContainer : null;
+                    if (open == null) throw new ArgumentException("no container open");
+                    ItemDrop.ItemData had = Held(w[1]), moved = had.Clone();
+                    moved.m_stack = w.Length > 2 ? Math.Min(int.Parse(w[2]), had.m_stack) : had.m_stack;
+                    if (!open.GetInventory().AddItem(moved)) throw new ArgumentException("no room for " + w[1]);
+                    p.GetInventory().RemoveItem(had, moved.m_stack);
                     break;
                 case "at":
                     p.transform.position = World.Ground(Num(w[1]), Num(w[2]));
@@ -88,9 +94,21 @@ namespace Host
                 case "press": EngineDriver.Press(Key(w[1])); break;
                 case "hold": EngineDriver.KeyDown(Key(w[1])); break;
                 case "let": EngineDriver.KeyUp(Key(w[1])); break;
+                case "mouse": EngineDriver.MouseDelta = new Vector2(Num(w[1]), Num(w[2])); break;
                 case "click": GuiLog.Click(rest); break;
                 case "type": GuiLog.Type(rest); break;
                 case "console": global::Console.instance.TryRunCommand(rest); break;
+                case "language": Localization.instance.SetLanguage(w[1]); break;
+                case "set":
+                    int slash = rest.IndexOf('/'), space = rest.IndexOf(' ', slash + 1);
+                    if (slash < 0) throw new ArgumentException("set SECTION/KEY [VALUE]");
+                    if (space < 0) space = rest.Length;
+                    var def = new ConfigDefinition(rest.Substring(0, slash), rest.Substring(slash + 1, space - slash - 1));
+                    ConfigFile file = Settings().FirstOrDefault(f => f.Keys.Contains(def));
+                    if (file == null) throw new ArgumentException("no setting " + def);
+                    if (space < rest.Length) file[def].SetSerializedValue(rest.Substring(space + 1).Trim());
+                    System.Console.WriteLine("  " + def + " = " + file[def].GetSerializedValue());
+                    break;
                 case "wait": EngineDriver.Run(Num(w[1])); return;
                 case "show":
                     foreach (string drawn in GuiLog.Lines) System.Console.WriteLine("  " + drawn);
@@ -107,6 +125,20 @@ namespace Host
             }
             EngineDriver.Frame();
         }
+
+        private static ItemDrop.ItemData Held(string prefab) =>
+            Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab)
+            ?? throw new ArgumentException("no " + prefab + " in the inventory");
+
+        /// <summary>
+        /// The config files of the started plugins, as a settings manager lists them: each plugin's Config, and
+        /// any other ConfigFile the plugin holds (where hidden settings live, in memory only).
+        /// </summary>
+        private static IEnumerable<ConfigFile> Settings() =>
+            Chainloader.PluginInfos.Values.Select(i => i.Instance).SelectMany(plugin => plugin.GetType()
+                .GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Where(f => f.FieldType == typeof(ConfigFile)).Select(f => (ConfigFile)f.GetValue(plugin))
+                .Prepend(plugin.Config)).Where(f => f != null);
 
         private static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 

@@ -324,6 +324,9 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    /// <summary>Stand-in helper (not the game's API): the container shown beside the bag, where the host's player drags items.</summary>
+    public Container CurrentContainer => m_currentContainer;
+
     public void Show(Container container)
     {
         Hide();
@@ -375,7 +378,12 @@ public class Localization
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private static readonly Regex Token = new Regex(@"\$([A-Za-z0-9_]+)");
 
-    public string GetSelectedLanguage() => "English";
+    // The game's language, as its settings menu chooses it.
+    private string m_language = "English";
+
+    public string GetSelectedLanguage() => m_language;
+
+    public void SetLanguage(string language) => m_language = language;
 
     public void AddWord(string key, string value) => m_translations[key] = value;
 
