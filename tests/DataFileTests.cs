@@ -114,7 +114,7 @@ namespace Tests
         private static Texture Skin(string prefab)
         {
             var block = new MaterialPropertyBlock();
-            Host.Game.Nearest(prefab).GetComponentInChildren<MeshRenderer>().GetPropertyBlock(block);
+            Host.Game.Nearest(prefab).GetComponentInChildren<SkinnedMeshRenderer>().GetPropertyBlock(block);
             return block.GetTexture("_MainTex");
         }
 

@@ -104,7 +104,7 @@ namespace Tests
             Do("wait 0.1");
             Assert.Contains("animal models saved for the saddle editor", Said);
             Assert.True(File.Exists(Path.Combine(Models, "Lox.json")));
-            Assert.StartsWith("{", File.ReadAllText(Path.Combine(Models, "Wolf.json")));
+            Assert.Contains("\"tex\":\"data:image", File.ReadAllText(Path.Combine(Models, "Wolf.json")));   // its skinned body, textured
         }
 
         [Fact]

@@ -67,15 +67,9 @@ namespace Tests
         [Fact]
         public void FromTheSaddleLeftClickIsTheWolfsWeakestAttackAndRightClickItsStrongest()
         {
-            float min = Evremex.Plugin.RideMinHeight.Value;
-            Evremex.Plugin.RideMinHeight.Value = 1f;
-            try
-            {
-                Saddle("Wolf", 3);
-                Ride("Wolf");
-                Do("press Mouse0", "wait 1.5", "press Mouse1", "wait 1");
-            }
-            finally { Evremex.Plugin.RideMinHeight.Value = min; }
+            Saddle("Wolf", 3);
+            Ride("Wolf");
+            Do("press Mouse0", "wait 1.5", "press Mouse1", "wait 1");
             Assert.Matches(@"\[fight\] Wolf\(Clone\) attack .*: go", Said);
             Assert.Matches(@"\[fight\] Wolf\(Clone\) strong attack .*: go", Said);
         }
@@ -190,7 +184,7 @@ namespace Tests
 
         [Theory]
         [InlineData("Lox 4 0", 4, "Lox must be tamed first.")]
-        [InlineData("Boar 4 0 tamed", 5, "Boar is too small to carry you.")]
+        [InlineData("Hare 4 0 tamed", 5, "Hare is too small to carry you.")]
         [InlineData("Lox_Calf 4 0 tamed", 5, "Lox calf can't be ridden.")]
         [InlineData("Lox 4 0 tamed", 3, "The Wolf Saddle doesn't fit Lox: you need a Lox Saddle or better.")]
         [InlineData("Hatchling 4 0 tamed", 5, "Drake only takes a Drake Saddle.")]

@@ -30,16 +30,17 @@ namespace Tests
                 "look Hatchling", "press E", "wait 0.5");
         }
 
-        private static void Harpoon(Character c) => c.GetSEMan().AddStatusEffect("Harpooned".GetStableHashCode());
+        // The player throws the harpoon at the serpent, then takes the lasso.
+        private void Harpoon() => Do("give SpearChitin", "equip SpearChitin", "look Serpent", "press Mouse0", "wait 1", "equip Evremex_Lasso");
 
         // ---- 47. Catch a serpent ----
 
         [Fact]
         public void AHarpoonedSerpentIsLassoedAndPulledIn()
         {
-            Do("give Evremex_Lasso", "equip Evremex_Lasso", "at 195 0", "spawn Serpent 205 0");
-            Serpent.GetBaseAI().Alert();   // it has seen the player
-            Harpoon(Serpent);
+            Do("give Evremex_Lasso", "at 195 0", "spawn Serpent 205 0");
+            Harpoon();
+            Assert.True(Serpent.GetBaseAI().IsAlerted());   // the harpoon's hit has alerted it
             Throw();
             Assert.Contains("Sea serpent fights the rope! Tap S to pull.", Said);
             Assert.Contains(GuiLog.Lines, l => l.Contains("Pull Sea serpent in!") && l.EndsWith("**"));   // a tier 2 tug
@@ -53,11 +54,10 @@ namespace Tests
         [InlineData(1f, false)]
         public void AHarpoonCountsForASecondAndAHalfAfterItLetsGo(float after, bool caught)
         {
-            Do("give Evremex_Lasso", "equip Evremex_Lasso", "at 195 0", "spawn Serpent 205 0");
-            Serpent.GetBaseAI().Alert();
-            Harpoon(Serpent);
+            Do("give Evremex_Lasso", "at 195 0", "spawn Serpent 205 0");
+            Harpoon();
             Do("look Serpent", "hold Mouse1", "wait 1");
-            Assert.Contains(GuiLog.Lines, l => l.StartsWith("label: Sea serpent 10 m"));   // not "It has noticed you"
+            Assert.Contains(GuiLog.Lines, l => l.StartsWith("label: Sea serpent") && l.EndsWith(" m"));   // not "It has noticed you"
             Serpent.GetSEMan().RemoveStatusEffect("Harpooned".GetStableHashCode());
             Do("wait " + after, "press Mouse0", "let Mouse1", "wait 1.5");
             Assert.Equal(caught, Said.Contains("fights the rope"));
@@ -150,7 +150,7 @@ namespace Tests
         [Fact]
         public void AnEggLaidByAFireAndOfferedACoreHatchesAFireDrake()
         {
-            ZoneSystem.instance.SetGlobalKey("defeated_dragon");
+            Do("console setkey defeated_dragon");
             Do("spawn fire_pit 4 0", "spawn DragonEgg 0 3", "spawn Hatchling 40 0", "wait 1", "look DragonEgg", "press E");
             Assert.Contains("A drake saw you take the egg!", Said);
             Do("look fire_pit", "press Alpha1", "look DragonEgg");
@@ -176,7 +176,7 @@ namespace Tests
         [Fact]
         public void AnEggAwayFromAFireStaysCold()
         {
-            ZoneSystem.instance.SetGlobalKey("defeated_dragon");
+            Do("console setkey defeated_dragon");
             Do("spawn DragonEgg 0 3", "wait 1", "look DragonEgg", "give Obsidian", "press Alpha1", "wait 6", "look DragonEgg", "show");
             Assert.Contains("Earth drake egg, cold: lay it by a fire. Hatching 0%", Said);
             ZNet.instance.AddTime(Plugin.DrakeHatchMinutes.Value * 60f);
@@ -187,7 +187,7 @@ namespace Tests
         [Fact]
         public void TheEggWantsAnElement()
         {
-            ZoneSystem.instance.SetGlobalKey("defeated_dragon");
+            Do("console setkey defeated_dragon");
             Do("spawn DragonEgg 0 3", "wait 1", "look DragonEgg", "give Wood", "press Alpha1");
             Assert.Contains("The egg doesn't stir. It wants something else.", Said);
         }
@@ -201,7 +201,7 @@ namespace Tests
             try
             {
                 Plugin.DrakeGlowChance.Value = 1f;
-                ZoneSystem.instance.SetGlobalKey("defeated_dragon");
+                Do("console setkey defeated_dragon");
                 Plugin.DrakeEggNeedsFire.Value = false;
                 Do("spawn DragonEgg 0 3", "wait 1", "look DragonEgg", "give SurtlingCore", "press Alpha1", "wait 6");
                 ZNet.instance.AddTime(Plugin.DrakeHatchMinutes.Value * 60f);

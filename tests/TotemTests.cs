@@ -12,9 +12,9 @@ namespace Tests
         private static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return Vector3.Distance(a, b); }
 
         /// <summary>A tamed deer at X Z gets the leather saddle (hotbar) and becomes the favourite (U).</summary>
-        private Character Favourite(float x, float z)
+        private Character Favourite(float x, float z, string stars = "")
         {
-            Do("give Evremex_Saddle", $"spawn Deer {x} {z} tamed", $"at {x - 3} {z}", "look Deer", "press Alpha1", "wait 0.2", "press U", "wait 0.2");
+            Do("give Evremex_Saddle", $"spawn Deer {x} {z} tamed{stars}", $"at {x - 3} {z}", "look Deer", "press Alpha1", "wait 0.2", "press U", "wait 0.2");
             return Near<Character>("Deer");
         }
 
@@ -85,7 +85,7 @@ namespace Tests
             GameObject totem = Totem(0, 5);
             GameObject chest = World.Spawn("piece_chest_wood", 3, 5);
             chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("TrophyDeer"), 1);
-            Character deer = Favourite(30, 0);
+            Character deer = Favourite(30, 0, " stars 1");
             Do("at 30 -15");
             Kill(deer);
             Do("wait 0.5");
@@ -99,6 +99,7 @@ namespace Tests
             Assert.Contains("Deer is back (3 ", Said);
             Assert.Equal(0, Me.GetInventory().CountItems("$item_trophydeer") + chest.GetComponent<Container>().GetInventory().NrOfItems());
             Assert.True(Flat(Near<Character>("Deer").transform.position, totem.transform.position) < 6f);
+            Assert.Equal(Near<Character>("Deer").GetMaxHealth(), Near<Character>("Deer").GetHealth());   // whole again, at its level
         }
 
         [Fact] // job 32
@@ -190,8 +191,8 @@ namespace Tests
             Do("wait 16");
             Assert.Equal(4, pantry.CountItems("$item_raspberry"));
             Assert.Contains("eats", Said);
-            totem.GetComponent<Piece>().DropResources();
-            Do("wait 0.1");
+            Near<Character>("Boar").transform.position = World.Ground(20f, 5f);       // out of the way: it grazes right at the pole
+            Do("give Hammer", "equip Hammer", "at 0 2", "look Evremex_TotemPiece", "press Mouse2", "wait 0.1");   // taken down
             Assert.Equal(4, Near<Container>("CargoCrate").GetInventory().CountItems("$item_raspberry"));
         }
 

@@ -1,5 +1,7 @@
 // Stand-in for the game's creature AI (BaseAI, MonsterAI, AnimalAI). 20 times a second (from FixedUpdate) the
-// owner runs UpdateTakeoffLanding, UpdateRegeneration and UpdateAI(dt) (so prefixes on UpdateAI can take over).
+// owner runs UpdateTakeoffLanding, UpdateRegeneration and UpdateAI(dt) (so prefixes on UpdateAI can take over);
+// an alert passes after five seconds with no target to keep it (a monster's target; an animal is kept alerted
+// only by seeing a player again).
 // Plain behaviour: moving is a straight line (MoveTo/MoveTowards set the character's move and look direction);
 // a monster follows its follow target, eats what it likes when hungry, and fights a target it sees (or that
 // hit it) with its current weapon; an animal runs from a player it sees (or whatever hit it) until safe; idle
@@ -15,6 +17,7 @@ public class BaseAI : MonoBehaviour
     private static readonly int s_patrol = "patrol".GetStableHashCode();
     private static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
     private const float UpdateInterval = 0.05f;
+    private const float CalmTime = 5f;
 
     public float m_viewRange = 10f;
     public float m_viewAngle = 90f;
@@ -39,6 +42,7 @@ public class BaseAI : MonoBehaviour
     private float m_idleSoundTimer;
     private float m_flyTimer;
     private float m_updateTimer;
+    private float m_calmTimer;
 
     protected virtual void Awake()
     {
@@ -69,6 +73,7 @@ public class BaseAI : MonoBehaviour
         UpdateTakeoffLanding(dt);
         UpdateRegeneration(dt);
         UpdateAI(dt);
+        UpdateCalm(dt);
     }
 
     // Idle sounds now and then; a subclass moves the creature.
@@ -170,12 +175,22 @@ public class BaseAI : MonoBehaviour
 
     protected void SetAlerted(bool alert)
     {
+        m_calmTimer = 0f;
         if (m_alerted == alert) return;
         m_alerted = alert;
         if (alert) m_alertedEffects?.Create(m_character.GetHeadPoint(), transform.rotation, transform);
     }
 
     public bool IsAlerted() => m_alerted;
+
+    // An alert passes once the creature has had no target for CalmTime seconds.
+    private void UpdateCalm(float dt)
+    {
+        m_calmTimer = m_alerted && !HaveTarget() ? m_calmTimer + dt : 0f;
+        if (m_calmTimer > CalmTime) SetAlerted(false);
+    }
+
+    protected virtual bool HaveTarget() => false;
 
     public void Alert() => SetAlerted(true);
 
@@ -404,6 +419,8 @@ public class MonsterAI : BaseAI
     public GameObject GetFollowTarget() => m_follow;
 
     public Character GetTargetCreature() => m_targetCreature;
+
+    protected override bool HaveTarget() => m_targetCreature != null;
 
     private void SetTarget(Character attacker)
     {

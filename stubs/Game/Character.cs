@@ -1,5 +1,6 @@
 // Stand-in for the game's Character (with Faction): a creature or player. Health, level, tamed state and max
-// health live in the ZDO; hits go Damage -> RPC_Damage -> ApplyDamage -> OnDeath (drops, then the object goes).
+// health live in the ZDO (health is the maximum until something changes it); hits go Damage -> RPC_Damage ->
+// ApplyDamage (then the hit's status effect) -> OnDeath (drops, then the object goes).
 // Movement is plain: each physics step CustomFixedUpdate moves along the move direction at walk/jog/run speed
 // (swim speed in deep water, fly speeds after TakeOff), eased in by m_acceleration, kept on the ZoneSystem's
 // ground height (steps up to StepHeight, a swimmer onto a shore), floated at the water level minus m_swimDepth, and turned toward the
@@ -86,11 +87,7 @@ public class Character : MonoBehaviour, Hoverable
         m_nview.Register<HitData>("Damage", RPC_Damage);
         m_nview.Register<bool>("SetTamed", RPC_SetTamed);
         m_nview.Register<float, bool>("Heal", RPC_Heal);
-        if (m_nview.IsOwner() && zdo.GetFloat(s_maxHealthKey, 0f) <= 0f)
-        {
-            SetupMaxHealth();
-            SetHealth(GetMaxHealth());
-        }
+        if (m_nview.IsOwner() && zdo.GetFloat(s_maxHealthKey, 0f) <= 0f) SetupMaxHealth();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -224,7 +221,10 @@ public class Character : MonoBehaviour, Hoverable
         if (hit.GetTotalDamage() * hit.m_staggerMultiplier >= GetMaxHealth() * 0.25f) m_staggerUntil = Time.time + 0.5f;
         m_hitEffects?.Create(hit.m_point, Quaternion.identity, transform);
         ApplyDamage(hit, true, true, mod);
-        if (m_baseAI != null && !IsDead()) m_baseAI.OnDamaged(hit.GetTotalDamage(), hit.GetAttacker());
+        if (IsDead()) return;
+        // The weapon's status effect (a harpoon's catch) takes hold of what it hit.
+        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
+        if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), hit.GetAttacker());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

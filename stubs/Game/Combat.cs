@@ -50,6 +50,7 @@ public class HitData
     public Vector3 m_dir;
     public Collider m_hitCollider;
     public HitType m_hitType;
+    public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
@@ -189,6 +190,7 @@ public class Attack
             m_dodgeable = true,
             m_blockable = true,
             m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
+            m_statusEffectHash = m_weapon.m_shared.m_attackStatusEffect != null ? m_weapon.m_shared.m_attackStatusEffect.NameHash() : 0,
         };
         hit.SetAttacker(m_character);
         return hit;
@@ -296,6 +298,7 @@ public class Projectile : MonoBehaviour, IProjectile
     private int m_bounces;
     private Character m_owner;
     private short m_toolTier;
+    private int m_statusEffectHash;
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
@@ -308,6 +311,7 @@ public class Projectile : MonoBehaviour, IProjectile
             m_dodgeable = hitData.m_dodgeable;
             m_blockable = hitData.m_blockable;
             m_toolTier = hitData.m_toolTier;
+            m_statusEffectHash = hitData.m_statusEffectHash;
         }
         if (item != null && m_respawnItemOnHit) m_spawnItem = item;
         if (velocity.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(velocity);
@@ -411,6 +415,7 @@ public class Projectile : MonoBehaviour, IProjectile
             m_dir = m_vel.sqrMagnitude > 0f ? m_vel.normalized : transform.forward,
             m_hitCollider = collider,
             m_hitType = m_owner != null && m_owner.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
+            m_statusEffectHash = m_statusEffectHash,
         };
         hit.SetAttacker(m_owner);
         return hit;

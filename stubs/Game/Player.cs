@@ -5,7 +5,7 @@
 // alt; E while riding or sitting gets off), Hide (R) and the hotbar keys 1-8 (the n-th item of the
 // inventory). Messages go to MessageHud (printed "[message] text"). With a build tool (the Hammer) in hand, Mouse1
 // opens its build menu (GUI buttons), the chosen piece's placement ghost stands at the aimed point and Mouse0 places
-// it (see UpdatePlacement). Only what the mod uses.
+// it; Mouse2 takes the hovered piece down (see UpdatePlacement). Only what the mod uses.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -347,6 +347,7 @@ public class Player : Humanoid
             return;
         }
         if (takeInput && ZInput.GetButtonDown("SecondaryAttack")) m_buildMenu = !m_buildMenu;
+        if (takeInput && ZInput.GetButtonDown("Remove")) RemovePiece();
         if (m_placementGhost == null) return;
         bool aimed = PlacePoint(out Vector3 point);
         m_placementGhost.SetActive(aimed);
@@ -371,6 +372,20 @@ public class Player : Humanoid
             2f * m_maxPlaceDistance, m_placeMask, QueryTriggerInteraction.Ignore);
         point = ground ? under.point : Vector3.zero;
         return ground;
+    }
+
+    // The hovered piece drops its resources and is gone, as when its wear takes it down.
+    private void RemovePiece()
+    {
+        Piece piece = m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
+        if (piece == null) return;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources();
+            ZNetScene.instance.Destroy(piece.gameObject);
+        }
     }
 
     // A copy of the chosen piece that wakes without a ZDO and with its colliders off.

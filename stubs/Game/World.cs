@@ -3,7 +3,8 @@
 //   Land: flat ground at y = 31 where x < 200, sea beyond (floor at y = 20, water level 30); one terrain
 //   collider (layer "terrain") for each. Biomes lie in bands along z (see Heightmap.FindBiome).
 //   Creatures: Boar (+Boar_piggy), Wolf (+Wolf_cub), Lox (+Lox_Calf), Deer, Hare, Seal (+Seal_Pup), Neck, Serpent, Troll, Asksvin,
-//   Hatchling. Items: the materials, foods, trophies, tools and creature weapons the mod names; the recipes for
+//   Hatchling; each draws its body skinned to its skeleton. Items: the materials, foods, trophies, tools and creature
+//   weapons the mod names, and a harpoon (SpearChitin) whose hit harpoons; the recipes for
 //   Hammer, Club, Torch, SaddleLox and SerpentStew. Shots: StaffFireball, StaffLightning, poison_spit_projectile. Pieces: piece_workbench, forge, blackforge, wood_pole,
 //   piece_chest_wood, piece_chest, CargoCrate, rug_straw, fire_pit, piece_cookingstation, portal_wood,
 //   dragoneggcup, and the tree Beech1. Effects: vfx_BloodHit, lightningAOE.
@@ -326,6 +327,13 @@ public static class World
         torch.m_attack = new Attack { m_attackAnimation = "swing_axe" };
         Item("HelmetMidsummerCrown", "Midsummer crown", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, Yellow);
         Item("SaddleLox", "Lox saddle", ItemDrop.ItemData.ItemType.Utility, 1, 10f, hide);
+        // The harpoon is thrown; what it strikes is caught (Harpooned).
+        ItemDrop.ItemData.SharedData harpoon = Item("SpearChitin", "Abyssal harpoon", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, Grey);
+        harpoon.m_damages = new HitData.DamageTypes { m_pierce = 10f };
+        harpoon.m_attack = new Attack { m_attackAnimation = "throw", m_attackProjectile = Projectile("harpoon_projectile", Grey),
+            m_projectileVel = 20f, m_projectileAccuracy = 0f };
+        harpoon.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Harpooned>();
+        harpoon.m_attackStatusEffect.name = "Harpooned";
 
         // Creature weapons and shots.
         GameObject cold = Projectile("hatchling_cold_projectile", new Color(0.7f, 0.9f, 1f));
@@ -473,7 +481,7 @@ public static class World
     }
 
     // The visual: an animator over a plain skeleton (Hips, Spine, Spine1, Spine2, Neck, Head, legs, arms)
-    // and a body block.
+    // and a body skinned to it (a sphere, each vertex following its nearest bone).
     private static Animator Visual(Transform root, float height, Color color, AnimatorControllerParameter[] parameters)
     {
         GameObject visual = new GameObject("Visual");
@@ -502,11 +510,34 @@ public static class World
         Bone(spine2, "RightHand", new Vector3(0.3f, 0f, 0.2f));
         GameObject body = Look(visual.transform, "body", PrimitiveType.Sphere, new Vector3(0f, height * 0.5f, 0f),
             new Vector3(height * 0.6f, height * 0.8f, height), color);
+        Material material = body.GetComponent<MeshRenderer>().sharedMaterial;
+        Mesh sphere = body.GetComponent<MeshFilter>().sharedMesh;
+        UnityEngine.Object.DestroyImmediate(body.GetComponent<MeshRenderer>());
+        UnityEngine.Object.DestroyImmediate(body.GetComponent<MeshFilter>());
+        Transform[] bones = hips.GetComponentsInChildren<Transform>(true);
+        Vector3[] verts = sphere.vertices;
+        BoneWeight[] weights = new BoneWeight[verts.Length];
+        for (int i = 0; i < verts.Length; i++)
+        {
+            Vector3 at = body.transform.TransformPoint(verts[i]);
+            for (int b = 1; b < bones.Length; b++)
+                if (Vector3.Distance(at, bones[b].position) < Vector3.Distance(at, bones[weights[i].boneIndex0].position))
+                    weights[i].boneIndex0 = b;
+            weights[i].weight0 = 1f;
+        }
+        Matrix4x4[] bind = new Matrix4x4[bones.Length];
+        for (int b = 0; b < bones.Length; b++) bind[b] = bones[b].worldToLocalMatrix * body.transform.localToWorldMatrix;
+        SkinnedMeshRenderer skinned = body.AddComponent<SkinnedMeshRenderer>();
+        skinned.sharedMesh = new Mesh { name = "body", vertices = verts, normals = sphere.normals, uv = sphere.uv,
+            triangles = sphere.triangles, boneWeights = weights, bindposes = bind };
+        skinned.bones = bones;
+        skinned.rootBone = hips;
+        skinned.sharedMaterial = material;
         // The body's skin texture, in its colour (the mod's recolouring reads it).
         Texture2D skin = new Texture2D(8, 8, TextureFormat.RGBA32, false) { name = "skin" };
         for (int i = 0; i < 64; i++) skin.SetPixel(i % 8, i / 8, color);
         skin.Apply();
-        body.GetComponent<MeshRenderer>().sharedMaterial.mainTexture = skin;
+        material.mainTexture = skin;
         return an;
     }
 
@@ -575,7 +606,7 @@ public static class World
         Color brown = new Color(0.45f, 0.3f, 0.2f);
         Character.Faction animals = Character.Faction.AnimalsVeg, monsters = Character.Faction.ForestMonsters;
 
-        Character boar = Creature("Boar", "Boar", true, true, animals, 20f, 0.9f, 0.45f, brown, boarW);
+        Character boar = Creature("Boar", "Boar", true, true, animals, 20f, 1.35f, 0.45f, brown, boarW);
         Drops(boar, "RawMeat", "LeatherScraps", "TrophyBoar");
         Eats(boar, "Raspberry", "Blueberries", "Carrot", "Mushroom");
         Character piggy = Creature("Boar_piggy", "Piggy", true, true, animals, 10f, 0.5f, 0.25f, brown, boarW);
@@ -583,7 +614,7 @@ public static class World
         piggy.gameObject.AddComponent<Tameable>();
         Breeds(boar, "Boar_piggy");
 
-        Character wolf = Creature("Wolf", "Wolf", true, true, Character.Faction.MountainMonsters, 80f, 1.1f, 0.5f, Grey, wolfW);
+        Character wolf = Creature("Wolf", "Wolf", true, true, Character.Faction.MountainMonsters, 80f, 1.5f, 0.5f, Grey, wolfW);
         Drops(wolf, "WolfMeat", "WolfPelt", "TrophyWolf");
         Eats(wolf, "RawMeat", "DeerMeat", "WolfMeat", "LoxMeat", "HareMeat");
         Character cub = Creature("Wolf_cub", "Wolf cub", true, true, Character.Faction.MountainMonsters, 30f, 0.6f, 0.3f, Grey, wolfW);

@@ -267,6 +267,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_blockPowerPerLevel;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
+            public StatusEffect m_attackStatusEffect;
             public EffectList m_hitEffect = new EffectList();
             public PieceTable m_buildPieces;
         }

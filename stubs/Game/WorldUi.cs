@@ -50,6 +50,12 @@ public class Terminal : MonoBehaviour
             names.Sort(StringComparer.Ordinal);
             foreach (string name in names) args.Context.AddString(name + " " + commands[name].Description);
         });
+        new ConsoleCommand("setkey", "[name] - sets a world key", args =>
+        {
+            if (args.Length < 2 || ZoneSystem.instance == null) return;
+            ZoneSystem.instance.SetGlobalKey(args[1]);
+            args.Context.AddString("Setting global key " + args[1]);
+        }, true);
     }
 
     public bool TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
@@ -549,14 +555,14 @@ public static class ZCursor
 }
 
 // Named buttons on fixed keys (no gamepad here): Forward W, Backward S, Left A, Right D, Use E, Attack LMB,
-// SecondaryAttack and Block RMB, Jump Space, Run and AltPlace Left Shift, Crouch Left Ctrl, Hide R, Sit X,
+// SecondaryAttack and Block RMB, Remove MMB, Jump Space, Run and AltPlace Left Shift, Crouch Left Ctrl, Hide R, Sit X,
 // Map M, Inventory Tab, Hotbar1-8 on 1-8. Joy* buttons are on no key.
 public class ZInput
 {
     private static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
     {
         { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
-        { "Use", KeyCode.E }, { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse1 },
+        { "Use", KeyCode.E }, { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse1 }, { "Remove", KeyCode.Mouse2 },
         { "Block", KeyCode.Mouse1 }, { "Jump", KeyCode.Space }, { "Run", KeyCode.LeftShift },
         { "AltPlace", KeyCode.LeftShift }, { "Crouch", KeyCode.LeftControl }, { "Hide", KeyCode.R },
         { "Sit", KeyCode.X }, { "Map", KeyCode.M }, { "Inventory", KeyCode.Tab },
