@@ -379,13 +379,8 @@ public class Player : Humanoid
     {
         Piece piece = m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
         if (piece == null) return;
-        WearNTear wear = piece.GetComponent<WearNTear>();
-        if (wear != null) wear.Remove();
-        else
-        {
-            piece.DropResources();
-            ZNetScene.instance.Destroy(piece.gameObject);
-        }
+        piece.DropResources();
+        ZNetScene.instance.Destroy(piece.gameObject);
     }
 
     // A copy of the chosen piece that wakes without a ZDO and with its colliders off.

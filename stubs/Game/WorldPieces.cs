@@ -310,8 +310,7 @@ public class Fermenter : MonoBehaviour
     }
 }
 
-// A piece's health, in its ZDO: damage takes it down, and at zero (or on Remove, the hammer's) the piece drops its
-// resources and is gone.
+// A piece's health, in its ZDO: damage takes it down, and at zero the piece drops its resources and is gone.
 public class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
@@ -342,8 +341,6 @@ public class WearNTear : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f) Destroy();
     }
-
-    public void Remove() => Destroy();
 
     private void Destroy()
     {
