@@ -419,8 +419,7 @@ namespace Evremex
                 // A slower swing.
                 own.m_shared.m_attack.m_speedFactor = 0.5f;
                 own.m_shared.m_attack.m_speedFactorRotation = 1f;
-                // If the swing is refused, the pending state is cleared and the shot launches
-                // straight away below.
+                // If the swing is refused, the shot launches straight away below.
                 if (h.StartAttack(null, false))
                 {
                     Hurry(c, true);
@@ -428,8 +427,9 @@ namespace Evremex
                         + " (" + own.m_shared.m_attack.m_attackAnimation + ")");
                     return;
                 }
-                _pending = null;
             }
+            _pending = c;
+            _pendingRider = rider;
             Launch(c, rider);
             // The cooldown is set here only on the immediate path. The swing path gets its
             // cooldown when Tick closes the window.

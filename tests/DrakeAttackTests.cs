@@ -102,6 +102,15 @@ namespace Tests
         }
 
         [Fact]
+        public void WithNoSwingTheFireStreamStillBursts()
+        {
+            ((Humanoid)Ride("fire")).GetInventory().RemoveAll();   // no weapon to swing: the shot launches at once
+            Do("spawn Troll 0 12");
+            Attack("Troll", 3f);
+            Assert.True(Regex.Matches(Said, @"hit Troll\(Clone\)").Count > 1, "one shot only");
+        }
+
+        [Fact]
         public void PoisonSprayIsHalfTrueHalfPoison()
         {
             UnityEngine.Random.InitState(5);
