@@ -118,7 +118,7 @@ namespace Evremex
             float born = view.GetZDO().GetFloat(BornKey, 0f);
             // Zero means no birth mark, so such drakes count as fully grown.
             if (born <= 0f) return 1f;
-            return Mathf.Clamp01((Breed.Now() - born) / Mathf.Max(SpikeReach, Plugin.DrakeGrowMinutes.Value * SpikeReach));
+            return Mathf.Clamp01((Breed.Now() - born) / Mathf.Max(60f, Plugin.DrakeGrowMinutes.Value * 60f));
         }
 
         /// <summary>Minutes of growth left (0 once grown).</summary>
