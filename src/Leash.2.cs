@@ -495,8 +495,9 @@ internal static class Leash
         if (__instance.IsPlayer()) return;
         // Cheap component checks run before Eligible, which reads config lists for each creature
         // that wakes.
-        if (__instance.GetComponent<Tameable>() == null &&
-            __instance.GetComponent<AnimalAI>() == null && !Eligible(__instance)) return;
+        if (InList(Plugin.NotAnimals.Value, Utils.GetPrefabName(__instance.gameObject)) ||
+            (__instance.GetComponent<Tameable>() == null &&
+            __instance.GetComponent<AnimalAI>() == null && !Eligible(__instance))) return;
         if (__instance.GetComponent<Rope>() == null)
             __instance.gameObject.AddComponent<Rope>();
         if (__instance.GetComponent<Mount>() == null)

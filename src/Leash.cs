@@ -548,9 +548,10 @@ namespace Evremex
         {
             if (__instance.IsPlayer()) return;
             Herd.Attach(__instance);
-            // An untamed drake fails Eligible, so Drake.Is lets it through here.
-            if (__instance.GetComponent<Tameable>() == null && __instance.GetComponent<AnimalAI>() == null
-                && !Eligible(__instance) && !Drake.Is(__instance)) return;
+            // An untamed drake fails Eligible, so Drake.Is lets it through here; NotAnimals keeps out the rest.
+            if (!Drake.Is(__instance) && (InList(Plugin.NotAnimals.Value, Utils.GetPrefabName(__instance.gameObject))
+                || __instance.GetComponent<Tameable>() == null && __instance.GetComponent<AnimalAI>() == null
+                && !Eligible(__instance))) return;
             // Guarded so a component already on the object isn't added twice.
             if (__instance.GetComponent<Rope>() == null) __instance.gameObject.AddComponent<Rope>();
             if (__instance.GetComponent<Mount>() == null) __instance.gameObject.AddComponent<Mount>();
