@@ -1358,8 +1358,8 @@ internal class Mount : MonoBehaviour, IDoodadController
         }
         else
         {
-            // Below 5% the speed snaps to zero so the animal doesn't creep.
-            mount._speed = 0f;
+            // Below 5% with no key held the speed snaps to zero so the animal doesn't creep.
+            if (!moving) mount._speed = 0f;
             character.SetMoveDir(Vector3.zero);
             character.SetRun(false);
         }

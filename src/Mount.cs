@@ -1495,9 +1495,9 @@ namespace Evremex
             }
             else
             {
-                // Below 0.05 the speed snaps to 0, so the animal stops outright instead of
-                // creeping.
-                m._speed = 0f;
+                // Below 0.05 with no key held the speed snaps to 0, so the animal stops outright
+                // instead of creeping.
+                if (!pressed) m._speed = 0f;
                 c.SetMoveDir(Vector3.zero);
                 c.SetRun(false);
             }

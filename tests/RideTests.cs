@@ -56,6 +56,22 @@ namespace Tests
         }
 
         [Fact]
+        public void ASlowAccelerationStillGetsTheRiddenLoxGoing()
+        {
+            float was = Evremex.Plugin.RideAcceleration.Value;
+            Do("set 6 - Riding/Acceleration 0.5");
+            try
+            {
+                Saddle("Lox", 4);
+                Ride("Lox");
+                Vector3 from = Host.Game.Nearest("Lox").transform.position;
+                Do("hold W", "wait 3", "let W");
+                Assert.True(Vector3.Distance(from, Host.Game.Nearest("Lox").transform.position) > 1f);
+            }
+            finally { Evremex.Plugin.RideAcceleration.Value = was; }
+        }
+
+        [Fact]
         public void JumpMakesTheRiddenLoxLeaveTheGround()
         {
             Saddle("Lox", 4);
