@@ -19,6 +19,7 @@ internal class StoneSpike : MonoBehaviour
     readonly List<Vector3> _up = new();     // the position raised out to
     readonly List<Vector3> _down = new();   // and the one buried to
     readonly List<float> _delay = new();
+    readonly List<Mesh> _meshes = new();    // the meshes built for this spike alone
 
     static Material _mat;              // the stone material, taken once from Rubble
     static GameObject _thud;           // the troll's rock-hit sound
@@ -50,6 +51,7 @@ internal class StoneSpike : MonoBehaviour
         // The main mass: a small random tilt, then a random turn about its own axis.
         Quaternion twist = Quaternion.AngleAxis(Range(rnd, 4f, 14f), Quaternion.AngleAxis(Range(rnd, 0f, 360f), Vector3.up) * Vector3.right);
         GameObject body = Part(go, "spike", SpikeMesh(rnd, height, radius), _mat);
+        sp._meshes.Add(body.GetComponent<MeshFilter>().sharedMesh);
         body.transform.rotation = Quaternion.FromToRotation(Vector3.up, axis) * twist * Quaternion.AngleAxis(Range(rnd, 0f, 360f), Vector3.up);
         // Buried 0.3 past its own height so even the tip starts hidden; raised, its open foot
         // stays Sink × size below the strike point.
@@ -76,6 +78,7 @@ internal class StoneSpike : MonoBehaviour
             {
                 float span = Range(rnd, 1.5f, 2.6f) * size;
                 var shard = Part(go, "shard", SpikeMesh(rnd, span, Range(rnd, 0.42f, 0.66f) * size), _mat);
+                sp._meshes.Add(shard.GetComponent<MeshFilter>().sharedMesh);
                 // Nearly upright, tipped a little outward from the centre.
                 Quaternion tip = Quaternion.FromToRotation(Vector3.up, (Vector3.up + dir * Range(rnd, 0.3f, 0.7f)).normalized);
                 shard.transform.rotation = tip * Quaternion.AngleAxis(Range(rnd, 0f, 360f), Vector3.up);
@@ -290,6 +293,11 @@ internal class StoneSpike : MonoBehaviour
         if (mat != null) r.sharedMaterial = mat;
         r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
         return go;
+    }
+
+    void OnDestroy()
+    {
+        foreach (var m in _meshes) if (m != null) Destroy(m);
     }
 
     void Update()
