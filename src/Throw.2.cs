@@ -331,8 +331,9 @@ namespace Evremex
                     Rope.Lay(rope, Rope.RightHand(p), spot, 0.2f);
                     yield return null;
                 }
-                Plugin.Debug("[throw] the loop caught " + caught.GetHoverName()
-                    + " (" + caught.name + ")");
+                if (caught != null)
+                    Plugin.Debug("[throw] the loop caught " + caught.GetHoverName()
+                        + " (" + caught.name + ")");
                 if (caught != null)
                     Show.SendEnd(tid, caught.GetZDOID(), caught.transform.position);
                 Destroy(rope, loop);
