@@ -349,10 +349,10 @@ namespace Evremex
                 || Vector3.Distance(p.transform.position, _totem.transform.position) > CloseDistance)
             { Close(); return; }
 
-            // The lists are rebuilt only on Repaint, so Layout and Repaint see the same rows;
+            // The lists are rebuilt only on Layout, so Layout and Repaint see the same rows;
             // changing them between the two events breaks IMGUI layout. They refresh every 0.4 s,
-            // and setting _nextCheck to 0 forces a rebuild on the next repaint.
-            if (Event.current.type == EventType.Repaint && Time.time >= _nextCheck)
+            // and setting _nextCheck to 0 forces a rebuild on the next layout.
+            if (Event.current.type == EventType.Layout && Time.time >= _nextCheck)
             { _nextCheck = Time.time + 0.4f; Refresh(p); }
 
             Styles();
