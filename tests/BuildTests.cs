@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Building the Beast Totem with the hammer, as a player does: build menu (RMB), ghost, LMB (jobs 31, 32).</summary>
+    /// <summary>Building the Beast Totem with the hammer, as a player does: build menu (RMB), ghost, LMB.</summary>
     public class BuildTests : Play
     {
         /// <summary>Hammer in hand, the build menu opened and the totem chosen: its ghost stands 8 m ahead, at (0, 8).</summary>
@@ -16,7 +16,7 @@ namespace Tests
         private static LineRenderer[] Ring() => Object.FindObjectsOfType<LineRenderer>()
             .Where(l => l.gameObject.activeInHierarchy && l.transform.parent != null && l.transform.parent.name == "Evremex_TotemRing").ToArray();
 
-        [Fact] // job 31
+        [Fact]
         public void TheHammerBuildsABeastTotemAtTheWorkbench()
         {
             Do("spawn piece_workbench 3 -3", "spawn Boar 2 6 tamed", "give Wood 10", "give Dandelion 6", "give LeatherScraps 2");
@@ -30,7 +30,7 @@ namespace Tests
             Assert.Contains("label: Beast Totem 1 tamed animal around Circle, 8 m Pantry: 0 food [E] Open", Said);
         }
 
-        [Theory] // job 31: the totem's station and cost hold: no workbench near, or too little wood, builds nothing
+        [Theory] // the totem's station and cost hold: no workbench near, or too little wood, builds nothing
         [InlineData(false, 10, "Requires Workbench nearby")]
         [InlineData(true, 9, "Missing: Wood 9/10")]
         public void WithoutTheWorkbenchOrTheCostNothingIsBuilt(bool bench, int wood, string says)
@@ -44,7 +44,7 @@ namespace Tests
             Assert.False(Built());
         }
 
-        [Fact] // job 32: the ring marks the area around the ghost while the totem is being placed
+        [Fact] // the ring marks the area around the ghost while the totem is being placed
         public void TheRingShowsAroundTheTotemGhostWhilePlacing()
         {
             ChooseTotem();

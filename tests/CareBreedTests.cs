@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Feeding, defending, toughness, sparing buildings, the orders wheel (issue 11) and breeding (issue 12).</summary>
+    /// <summary>Feeding, defending, toughness, sparing buildings, the orders wheel and breeding.</summary>
     public class CareBreedTests : Play
     {
         private static readonly int HandFed = "Evremex_handfed".GetStableHashCode();

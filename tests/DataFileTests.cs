@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Issue 4: the built-in data files are read and what they hold reaches the drake's walk, the rider, the glow and the skins.</summary>
+    /// <summary>The built-in data files are read and what they hold reaches the drake's walk, the rider, the glow and the skins.</summary>
     public class DataFileTests : Play
     {
         private static Transform Bone(GameObject go, string name) => go.GetComponentsInChildren<Transform>().First(t => t.name == name);

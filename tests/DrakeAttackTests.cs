@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Issue 15: the ridden drake's attacks, the unridden drake, nest breeding and the drake console commands.</summary>
+    /// <summary>The ridden drake's attacks, the unridden drake, nest breeding and the drake console commands.</summary>
     public class DrakeAttackTests : Play
     {
         private static readonly Type Drake = typeof(Evremex.Plugin).Assembly.GetType("Evremex.Drake");

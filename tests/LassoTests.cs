@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 1-7: aim and throw the lasso, lead, tug of war, let go, taut rope, what others see, hover lines.</summary>
+    /// <summary>Aim and throw the lasso, lead, tug of war, let go, taut rope, what others see, hover lines.</summary>
     public class LassoTests : Play
     {
         private static readonly int Leash = "Evremex_leash".GetStableHashCode();

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Leftovers: the thrown lasso as other players see it (6), the Asksvin's lunge (19), the drake that follows you (61).</summary>
+    /// <summary>Leftovers: the thrown lasso as other players see it, the Asksvin's lunge, the drake that follows you.</summary>
     public class LeftoverTests : Play
     {
         private const long Peer = 77;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Sea serpents (jobs 47-49) and drakes (jobs 50-53).</summary>
+    /// <summary>Sea serpents and drakes.</summary>
     public class SeaDrakeTests : Play
     {
         private static Character Serpent => Near<Character>("Serpent");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Tying to a post or tree (jobs 8, 9), the leg-hold trap (10-12), the halter and taming (13-15).</summary>
+    /// <summary>Tying to a post or tree, the leg-hold trap, the halter and taming.</summary>
     public class TieTrapHalterTests : Play
     {
         private static float Now => (float)ZNet.instance.GetTimeSeconds();
@@ -29,7 +29,7 @@ namespace Tests
             return Near<Character>(prefab);
         }
 
-        // ---- job 8: tie, take onto the lasso, untie ----
+        // ---- tie, take onto the lasso, untie ----
 
         [Theory]
         [InlineData("wood_pole", "Wood pole")]
@@ -73,7 +73,7 @@ namespace Tests
             Assert.Equal(0L, Zdo("Boar").GetLong("Evremex_leash"));
         }
 
-        // ---- job 9: life on the rope ----
+        // ---- life on the rope ----
 
         [Fact]
         public void ATiedAnimalStaysWithinReachOfItsPost()
@@ -112,7 +112,7 @@ namespace Tests
             Assert.Equal(0f, Flat(Zdo("Boar").GetVec3("Evremex_home", Vector3.zero), boar.transform.position), 1);
         }
 
-        // ---- job 10: set a trap ----
+        // ---- set a trap ----
 
         [Fact]
         public void ATrapIsSetFromTheHotbar()
@@ -135,7 +135,7 @@ namespace Tests
             Assert.Single(Me.GetInventory().GetAllItems());
         }
 
-        // ---- job 11: the trap catches and holds ----
+        // ---- the trap catches and holds ----
 
         [Fact]
         public void ATrapCatchesAndHoldsAWildAnimalThatThenCountsAsNotNoticing()
@@ -166,7 +166,7 @@ namespace Tests
             Assert.Equal(holds ? 0 : 1, Zdo("Evremex_TrapPiece").GetInt("Evremex_armed"));
         }
 
-        // ---- job 12: pick up or set again ----
+        // ---- pick up or set again ----
 
         [Fact]
         public void ASprungTrapIsSetAgainWithShiftEAndPickedUpWithE()
@@ -182,7 +182,7 @@ namespace Tests
             Assert.Equal("Evremex_Trap", Me.GetInventory().GetAllItems()[0].m_dropPrefab.name);
         }
 
-        // ---- job 13: the halter tames ----
+        // ---- the halter tames ----
 
         [Fact]
         public void AHalterTamesACaughtAnimal()
@@ -222,7 +222,7 @@ namespace Tests
             Assert.InRange(Flat(deer.transform.position, home), 0f, Evremex.Plugin.WanderRadius.Value + 1.5f);
         }
 
-        // ---- job 14: only the halter tames ----
+        // ---- only the halter tames ----
 
         [Fact]
         public void FeedingAWildAnimalNoLongerTamesIt()
@@ -263,7 +263,7 @@ namespace Tests
             Assert.Contains("[compat] Impactful Skills: EnableTamingHandFeeding set to False", Said);
         }
 
-        // ---- job 15: tamed animals stay and keep at most two stars ----
+        // ---- tamed animals stay and keep at most two stars ----
 
         [Fact]
         public void ATamedAnimalNoLongerDespawns()

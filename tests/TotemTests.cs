@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Issue 10: the favourite mount, the Beast Totem and its stable (jobs 27-37).</summary>
+    /// <summary>The favourite mount, the Beast Totem and its stable.</summary>
     public class TotemTests : Play
     {
         private static GameObject Totem(float x, float z) => World.Spawn("Evremex_TotemPiece", x, z);
@@ -28,7 +28,7 @@ namespace Tests
         private static void Kill(Character c) =>
             c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 100000f } });
 
-        [Fact] // job 27
+        [Fact]
         public void USetsAndDropsTheFavouriteMount()
         {
             Character deer = Favourite(4, 0);
@@ -42,7 +42,7 @@ namespace Tests
             Assert.DoesNotContain(Me.m_customData.Keys, k => k.StartsWith("Evremex_favorite_"));
         }
 
-        [Fact] // job 28
+        [Fact]
         public void UCallsTheFavouriteFromFarAway()
         {
             Character deer = Favourite(4, 0);
@@ -51,7 +51,7 @@ namespace Tests
             Assert.True(Flat(deer.transform.position, Me.transform.position) < 5f);
         }
 
-        [Fact] // job 28: a favourite that is not loaded (only its ZDO is known) is moved by its ZDO
+        [Fact] // a favourite that is not loaded (only its ZDO is known) is moved by its ZDO
         public void UCallsAFavouriteThatIsNotLoaded()
         {
             Character deer = Favourite(4, 0);
@@ -62,7 +62,7 @@ namespace Tests
             Assert.True(Flat(z.GetPosition(), Me.transform.position) < 5f);
         }
 
-        [Fact] // job 29
+        [Fact]
         public void TheFavouriteFollowsAwayFromTotems()
         {
             Character deer = Favourite(4, 0);
@@ -70,7 +70,7 @@ namespace Tests
             Assert.InRange(Flat(deer.transform.position, Me.transform.position), 1f, 5f);
         }
 
-        [Fact] // job 29: near a totem the favourite stays at the totem
+        [Fact] // near a totem the favourite stays at the totem
         public void NearATotemTheFavouriteStays()
         {
             Totem(4, 2);
@@ -79,7 +79,7 @@ namespace Tests
             Assert.True(Flat(deer.transform.position, new Vector3(4, 0, 2)) < 9f);
         }
 
-        [Fact] // job 30
+        [Fact]
         public void TheDeadFavouriteComesBackAtATotemForItsPrice()
         {
             GameObject totem = Totem(0, 5);
@@ -102,7 +102,7 @@ namespace Tests
             Assert.Equal(Near<Character>("Deer").GetMaxHealth(), Near<Character>("Deer").GetHealth());   // whole again, at its level
         }
 
-        [Fact] // job 32
+        [Fact]
         public void AStrayWalksBackIntoTheGrazingArea()
         {
             GameObject totem = Totem(0, 5);
@@ -110,7 +110,7 @@ namespace Tests
             Assert.True(Flat(Near<Character>("Boar").transform.position, totem.transform.position) <= 8.5f);
         }
 
-        [Fact] // job 32: the window sets size and shape; the ring marks the edge
+        [Fact] // the window sets size and shape; the ring marks the edge
         public void TheWindowSetsTheAreaAndTheRingShowsIt()
         {
             GameObject totem = Totem(0, 5);
@@ -123,7 +123,7 @@ namespace Tests
             Assert.False(RingShown());
         }
 
-        [Fact] // job 33
+        [Fact]
         public void TheTotemWindowListsTheStableAndBlocksInputUntilEsc()
         {
             Totem(0, 5);
@@ -144,7 +144,7 @@ namespace Tests
             Assert.True(Me.TakeInput());
         }
 
-        [Fact] // job 34
+        [Fact]
         public void AnAnimalStoredInOneTotemComesOutAtAnother()
         {
             Totem(0, 5);
@@ -162,7 +162,7 @@ namespace Tests
             Assert.True(boar.IsTamed() && boar.GetLevel() == 2 && boar.transform.position.x > 70f);
         }
 
-        [Fact] // job 35: in the window
+        [Fact] // in the window
         public void TheWindowRenamesAnAnimal()
         {
             Totem(0, 5);
@@ -172,7 +172,7 @@ namespace Tests
             Assert.Contains("hover: Snout", Said);
         }
 
-        [Fact] // job 35: from the hover, an animal without the game's naming (a deer) gets the mod's dialog
+        [Fact] // from the hover, an animal without the game's naming (a deer) gets the mod's dialog
         public void ShiftERenamesFromTheHover()
         {
             Do("spawn Deer 3 0 tamed", "look Deer", "hold LeftShift", "press E", "let LeftShift", "wait 0.1");
@@ -181,7 +181,7 @@ namespace Tests
             Assert.Contains("hover: Bambi", Said);
         }
 
-        [Fact] // job 36
+        [Fact]
         public void AnimalsEatFromThePantryAndItsFoodIsLeftInACrate()
         {
             GameObject totem = Totem(0, 5);
@@ -196,7 +196,7 @@ namespace Tests
             Assert.Equal(4, Near<Container>("CargoCrate").GetInventory().CountItems("$item_raspberry"));
         }
 
-        [Fact] // job 37
+        [Fact]
         public void TamedAnimalsHealOnlyNearATotem()
         {
             Totem(0, 5);
@@ -214,7 +214,7 @@ namespace Tests
 
         // ---- rules the jobs rest on ----
 
-        [Theory] // job 27: who can't be chosen
+        [Theory] // who can't be chosen
         [InlineData(false, "Put a saddle on Deer first.")]
         [InlineData(true, "Deer is already Bob's favorite mount.")]
         public void UMakesNoFavouriteOfAnUnsaddledOrClaimedAnimal(bool saddled, string told)
@@ -227,7 +227,7 @@ namespace Tests
             Assert.DoesNotContain(Me.m_customData.Keys, k => k.StartsWith("Evremex_favorite_"));
         }
 
-        [Fact] // job 27: another player's animal refused, the stored favourite stays where it rests
+        [Fact] // another player's animal refused, the stored favourite stays where it rests
         public void AClaimedAnimalLeavesTheStoredFavouriteAsItWas()
         {
             Totem(0, 5);
@@ -242,7 +242,7 @@ namespace Tests
             Assert.Contains("Deer rests inside a Beast Totem: press E on a totem to take it out.", Said);
         }
 
-        [Fact] // job 27: a second favourite replaces the first only after Yes
+        [Fact] // a second favourite replaces the first only after Yes
         public void ASecondFavouriteAsksFirst()
         {
             Character first = Favourite(4, 0);
@@ -254,7 +254,7 @@ namespace Tests
             Assert.Equal(0L, ZdoOf(first).GetLong("Evremex_favOwner"));
         }
 
-        [Fact] // jobs 28, 34: a stored favourite is not called; U at a totem takes it out
+        [Fact] // a stored favourite is not called; U at a totem takes it out
         public void AStoredFavouriteComesOutAtATotem()
         {
             Totem(0, 5);
@@ -268,7 +268,7 @@ namespace Tests
             Assert.NotNull(Host.Game.Nearest("Deer"));
         }
 
-        [Fact] // job 34: ten of a kind at most
+        [Fact] // ten of a kind at most
         public void TheTotemsHoldTenOfAKind()
         {
             Totem(0, 5);
@@ -281,7 +281,7 @@ namespace Tests
             Do("press Escape");
         }
 
-        [Fact] // job 32: the area is whole metres, never under 3 m
+        [Fact] // the area is whole metres, never under 3 m
         public void TheAreaStopsAtItsSmallestSize()
         {
             GameObject totem = Totem(0, 5);
