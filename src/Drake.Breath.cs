@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Evremex {
   // The ridden drake's breath attacks, and its held frost beam.
   static partial class Drake {
-    const int ElementFrost = 1, ElementFire = 2, ElementPoison = 3, ElementEarth = 4, ElementLigntning = 5;
+    const int ElementFrost = 1, ElementFire = 2, ElementPoison = 3, ElementEarth = 4, ElementLightning = 5;
 
     const float BeamSend = 1f / 15f;
     const float ErodeSeconds = 1f;
@@ -26,7 +26,7 @@ namespace Evremex {
 
       // Steered toward whatever the AI has found, but never past what the element can reach.
       float reach = Plugin.DrakeLightningRange.Value;
-      Character foe = el == ElementLigntning && _aimFoe != null && !_aimFoe.IsDead() ? _aimFoe : null;
+      Character foe = el == ElementLightning && _aimFoe != null && !_aimFoe.IsDead() ? _aimFoe : null;
       if (foe != null)
         at = foe.GetCenterPoint();
       if (el == ElementFire || el == ElementFrost) {
@@ -35,7 +35,7 @@ namespace Evremex {
       }
       // Lightning is cut to its reach, then set on the ground or the water surface, whichever is
       // higher.
-      if (el == ElementLigntning && Vector3.Distance(from, at) > reach) {
+      if (el == ElementLightning && Vector3.Distance(from, at) > reach) {
         at = from + (at - from).normalized * reach;
         if (ZoneSystem.instance != null)
           at.y = Mathf.Max(ZoneSystem.instance.GetGroundHeight(at), ZoneSystem.instance.m_waterLevel);
@@ -62,7 +62,7 @@ namespace Evremex {
       else if (el == ElementFrost) amt *= Shards(s) ? PoisonReach : 2f;
       switch (el) {
         case ElementFire:    dmg.m_fire = amt; break;
-        case ElementLigntning: dmg.m_lightning = amt; break;
+        case ElementLightning: dmg.m_lightning = amt; break;
         case ElementEarth:   dmg.m_blunt = amt; break;
         // Acid is half true damage and half poison.
         case ElementPoison:  dmg.m_damage = amt * 0.5f; dmg.m_poison = amt * 0.5f; break;
@@ -111,14 +111,14 @@ namespace Evremex {
         if (el == ElementFrost && p != null && Shards(s))
           _ice[p] = new Ice { Owner = c, Shot = s, Hit = hit, Speed = speed };
         // Lightning carries no further than the range the element is allowed.
-        if (el == ElementLigntning && p != null && !s.AtTarget) p.m_ttl = Mathf.Min(p.m_ttl, reach / Mathf.Max(1f, speed));
+        if (el == ElementLightning && p != null && !s.AtTarget) p.m_ttl = Mathf.Min(p.m_ttl, reach / Mathf.Max(1f, speed));
         if (el == ElementPoison && p != null) Wider(p);
         if (el == ElementFrost && !s.AtTarget)
           go.transform.localScale *= Mathf.Max(0.5f, Plugin.DrakeFrostSize.Value);
       }
 
       // Lightning also strikes at the target: at the foe if it is within reach.
-      if (el == ElementLigntning) {
+      if (el == ElementLightning) {
         // A burst strikes only once, on its first shot.
         if (first)
           Strike(c, foe != null && Vector3.Distance(from, foe.transform.position) <= reach

@@ -97,7 +97,7 @@ internal static partial class Drake
   /// element fires on the press.</summary>
   internal static void Trigger(Character c, Player rider, bool held, bool was)
   {
-    bool charged = ElementOf(c) == 4 && Plugin.DrakeEarthChargeSeconds.Value > 0.05f;
+    bool charged = ElementOf(c) == Earth && Plugin.DrakeEarthChargeSeconds.Value > 0.05f;
     if (!charged) { _chargeStart = -1f; _shotCharge = 0f; if (held && !was) Shoot(c, rider); return; }  // a plain element still cancels a charge already going
     // A charge starts only on a fresh press while none is running.
     if (held && !was && _chargeStart < 0f)
@@ -149,7 +149,7 @@ internal static partial class Drake
     // The speed floor is 20 and the setting floor is 0.5. A full charge cuts an earth shot by a
     // fifth, so 30 becomes 24.
     float speed = Mathf.Max(20f, a.m_projectileVel) * Mathf.Max(0.5f, Plugin.DrakeAttackSpeed.Value);
-    return el == 4 ? speed * (1f - 0.2f * charge) : speed;                   // a charged rock is heavier and slower
+    return el == Earth ? speed * (1f - 0.2f * charge) : speed;                   // a charged rock is heavier and slower
   }
   private static float EarthGravity(Shot s) => EarthGravityAt(s, _chargeUsed);
   /// <summary>
@@ -193,7 +193,7 @@ internal static partial class Drake
     // An uncharged rock keeps its scale. A full charge scales the model and the hit ray radius by
     // 1.8.
     if (grow > 1.01f) { go.transform.localScale *= grow; fly.m_rayRadius *= grow; }
-    fly.m_gravity = EarthGravity(ShotOf(4));
+    fly.m_gravity = EarthGravity(ShotOf(Earth));
     // With ricochet off, the prefab's own bounce settings stand.
     if (!Plugin.DrakeEarthRicochet.Value) return;
     fly.m_bounce = true;
@@ -540,12 +540,12 @@ internal static partial class Drake
         + angle.ToString("0") + " degrees apart)" + (struck != null ? " on " + struck.name : ""));
   }
 
-  private static bool UsesSpike(int el) => el == 4;
+  private static bool UsesSpike(int el) => el == Earth;
 
   /// <summary>The earth shot's prefab, or null when there is none.</summary>
   internal static GameObject EarthRock()
   {
-    Shot s = ShotOf(4);
+    Shot s = ShotOf(Earth);
     if (s == null) return null;
     return s.Prefab;
   }

@@ -117,26 +117,26 @@ namespace Evremex
 
         // Bursts: length in seconds + seconds between shots.
         private static float BurstSeconds(int el)
-        { return el == 2 ? 1.5f : el == 1 ? 1f : PoisonReach; }
+        { return el == Fire ? 1.5f : el == Frost ? 1f : PoisonReach; }
         private static float BurstEvery(int el)
-        { return el == 2 ? 0.25f : 0.16f; }
-        private static bool IsStream(int el) { return el == 2 || el == 3; }
+        { return el == Fire ? 0.25f : 0.16f; }
+        private static bool IsStream(int el) { return el == Fire || el == Poison; }
 
         /// <summary>Sources per element, best first.</summary>
         private static string[] SourcesOf(int el)
         {
             switch (el)
             {
-                case 4: return new[] { "creature:Troll" }; // rock throw
-                case 2: return new[] { // flame + lingering end-cast fireball
+                case Earth: return new[] { "creature:Troll" }; // rock throw
+                case Fire: return new[] { // flame + lingering end-cast fireball
                     "item:StaffFireball",
                     "projectile:GoblinShaman_projectile_fireball",
                     "projectile:Imp_fireball_projectile",
                     "creature:Fenring_Cultist" };
-                case 3: return new[] {
+                case Poison: return new[] {
                     "creature:Greydwarf_Shaman", "projectile:*poison*",
                     "projectile:*acid*", "projectile:*spit*" };
-                case 5: return new[] { // bolt
+                case Lightning: return new[] { // bolt
                     "creature:Eikthyr", "item:StaffLightning",
                     "item:*lightning*" };
                 default: return new[] { "creature:" + BabyPrefab };
@@ -158,7 +158,7 @@ namespace Evremex
                 if (s != null) break;
             }
             // Element 1 never recurses here, so this fallback cannot loop.
-            if (s == null && el != 1) s = ShotOf(1); // last resort: baby
+            if (s == null && el != Frost) s = ShotOf(Frost); // last resort: baby
             // A null found before the databases exist is not stored, so the lookup runs again
             // later. Once they exist, a null result is cached too and returned from then on.
             if (ZNetScene.instance != null && ObjectDB.instance != null)
@@ -226,7 +226,7 @@ namespace Evremex
                     ? Wild(name) : Prefab(name);
                 // A bare projectile borrows element 1's item and attack. Without that shot, or for
                 // element 1 itself, the source yields nothing.
-                Shot baby = el != 1 ? ShotOf(1) : null;
+                Shot baby = el != Frost ? ShotOf(Frost) : null;
                 if (p == null || p.GetComponent<IProjectile>() == null
                     || baby == null) return null;
                 return new Shot { Item = baby.Item, Attack = baby.Attack,
@@ -261,13 +261,13 @@ namespace Evremex
                     float score = s.m_damages.GetTotalDamage();
                     string blob = (it.name + " " + proj.name).ToLowerInvariant();
                     // Lightning prefers bolts/thunder over a heavy stick.
-                    if (el == 5 && (blob.Contains("lightning")
+                    if (el == Lightning && (blob.Contains("lightning")
                         || blob.Contains("antler") || blob.Contains("thunder")))
                         score += 10000f;
                     // Fire prefers flame over a heavy stick.
-                    if (el == 2 && blob.Contains("fire")) score += 10000f;
+                    if (el == Fire && blob.Contains("fire")) score += 10000f;
                     // Poison prefers poison over a heavy stick.
-                    if (el == 3 && blob.Contains("poison")) score += 10000f;
+                    if (el == Poison && blob.Contains("poison")) score += 10000f;
                     // Strict greater-than keeps the first of equal scores: roster order, primary
                     // attack before secondary.
                     if (score > bestScore)
@@ -460,10 +460,10 @@ namespace Evremex
 
         internal static float CooldownOf(int el)
         {
-            ConfigEntry<float> entry = el == 4 ? Plugin.EarthCooldown
-                : el == 3 ? Plugin.PoisonCooldown
-                : el == 2 ? Plugin.FireCooldown
-                : el == 1 ? Plugin.FrostCooldown : Plugin.LightningCooldown;
+            ConfigEntry<float> entry = el == Earth ? Plugin.EarthCooldown
+                : el == Poison ? Plugin.PoisonCooldown
+                : el == Fire ? Plugin.FireCooldown
+                : el == Frost ? Plugin.FrostCooldown : Plugin.LightningCooldown;
             // Any element number outside 1 to 4 uses the lightning cooldown. The result is never
             // below 0.2 seconds.
             return Mathf.Max(0.2f, entry.Value);
@@ -585,7 +585,7 @@ namespace Evremex
             _starMult = DamageOf(Mount.RiddenCharacter());
             // Charged earth hits harder; a beam hits slightly harder than a
             // single cast.
-            _attackMult = el == 4 ? 1f + _chargeUsed * (Plugin.DrakeEarthChargeMax.Value - 1f)
+            _attackMult = el == Earth ? 1f + _chargeUsed * (Plugin.DrakeEarthChargeMax.Value - 1f)
                 : UsesBeam(el) ? 1.1f : 1f;
             // The damage window is 5 seconds, plus the burst length for streams and beams. For
             // example, fire's window is 6.5 seconds.
@@ -678,7 +678,7 @@ namespace Evremex
             float budget = Plugin.DrakeAttackDamage.Value * 2f * _attackMult
                 * _starMult;
             // Fire: one cap for the whole burst.
-            if (ElementOf(me) == 2)
+            if (ElementOf(me) == Fire)
                 budget = Mathf.Min(budget, Plugin.DrakeFireMax.Value * _starMult);
             float left = budget - spent;
             // Below a hundredth left, the whole hit is dropped. Returning false skips the game's

@@ -62,7 +62,8 @@ namespace Evremex
         private static int Element(string want)
         {
             // "stone" is another word for earth. "frost" and any unknown word give 1.
-            return want == "fire" ? 2 : want == "poison" ? 3 : want == "earth" || want == "stone" ? 4 : want == "lightning" ? 5 : 1;
+            return want == "fire" ? Drake.Fire : want == "poison" ? Drake.Poison : want == "earth" || want == "stone" ? Drake.Earth
+                : want == "lightning" ? Drake.Lightning : Drake.Frost;
         }
 
         private static void Change(Terminal.ConsoleEventArgs args)
@@ -112,7 +113,8 @@ namespace Evremex
             if (player == null || ZNetScene.instance == null) return;
             string want = args.Length > 1 ? args[1].ToLowerInvariant() : "frost";
             // Words map to elements the same way as in Element.
-            int element = want == "fire" ? 2 : want == "poison" ? 3 : want == "earth" || want == "stone" ? 4 : want == "lightning" ? 5 : 1;
+            int element = want == "fire" ? Drake.Fire : want == "poison" ? Drake.Poison : want == "earth" || want == "stone" ? Drake.Earth
+                : want == "lightning" ? Drake.Lightning : Drake.Frost;
 
             GameObject prefab = ZNetScene.instance.GetPrefab("Hatchling");
             if (prefab == null) { args.Context.AddString("No drake prefab."); return; }

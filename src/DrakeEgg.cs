@@ -84,11 +84,11 @@ namespace Evremex
                 case "FreezeGland":
                 // Crystal also wakes frost, but ItemOf(1) is FreezeGland, so every frost drake
                 // drops glands whatever woke it.
-                case "Crystal": return 1;
-                case "SurtlingCore": return 2;
-                case "Ooze": return 3;
-                case "Obsidian": return 4;
-                case "Thunderstone": return 5;
+                case "Crystal": return Drake.Frost;
+                case "SurtlingCore": return Drake.Fire;
+                case "Ooze": return Drake.Poison;
+                case "Obsidian": return Drake.Earth;
+                case "Thunderstone": return Drake.Lightning;
             }
             return 0;
         }
@@ -97,11 +97,11 @@ namespace Evremex
         {
             switch (el)
             {
-                case 1: return "FreezeGland";
-                case 2: return "SurtlingCore";
-                case 3: return "Ooze";
-                case 4: return "Obsidian";
-                case 5: return "Thunderstone";
+                case Drake.Frost: return "FreezeGland";
+                case Drake.Fire: return "SurtlingCore";
+                case Drake.Poison: return "Ooze";
+                case Drake.Earth: return "Obsidian";
+                case Drake.Lightning: return "Thunderstone";
             }
             return null;
         }

@@ -1297,13 +1297,13 @@ namespace Evremex
         {
             switch (el)
             {
-                case 2:
+                case Drake.Fire:
                     return "#FF7A3D";
-                case 3:
+                case Drake.Poison:
                     return "#8FE05A";
-                case 4:
+                case Drake.Earth:
                     return "#C9A26B";
-                case 5:
+                case Drake.Lightning:
                     return "#FFE45C";
                 default:
                     return "#8FD8FF";
