@@ -143,8 +143,8 @@ internal static class Sea
         if (food <= 0f) return;
 
         float before = food;
-        // The full bar of MaxFood lasts SerpentFoodMinutes no matter how large MaxFood is. At 30
-        // minutes each second takes 4 / 1800, about 0.0022, and the whole bar lasts 1800 seconds.
+        // Each part of the bar (one fish) lasts SerpentFoodMinutes. At 30 minutes each second takes
+        // 1 / 1800, about 0.00056, and the whole bar of MaxFood lasts 4 × 1800 seconds.
         food = Mathf.Max(0f, food - dt / (Plugin.SerpentFoodMinutes.Value * 60f));
         view.GetZDO().Set(FoodKey, food);
 
