@@ -112,9 +112,7 @@ namespace Evremex
             Player player = Player.m_localPlayer;
             if (player == null || ZNetScene.instance == null) return;
             string want = args.Length > 1 ? args[1].ToLowerInvariant() : "frost";
-            // Words map to elements the same way as in Element.
-            int element = want == "fire" ? Drake.Fire : want == "poison" ? Drake.Poison : want == "earth" || want == "stone" ? Drake.Earth
-                : want == "lightning" ? Drake.Lightning : Drake.Frost;
+            int element = Element(want);
 
             GameObject prefab = ZNetScene.instance.GetPrefab("Hatchling");
             if (prefab == null) { args.Context.AddString("No drake prefab."); return; }
