@@ -290,6 +290,7 @@ namespace Evremex
                     {
                         far.SetOwner(ZDOMan.GetSessionID());
                         far.Set(FavOwnerKey, 0L);
+                        far.Set(CopyByKey, 0L);
                     }
                 }
             }
@@ -1509,6 +1510,7 @@ namespace Evremex
             if (!nv.IsOwner()) nv.ClaimOwnership();
             z.Set(FavOwnerKey, 0L);
             z.Set(FavOwnerNameKey, "");
+            z.Set(CopyByKey, 0L);
         }
 
         internal static bool Stored(Player p)

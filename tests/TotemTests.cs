@@ -265,7 +265,11 @@ namespace Tests
             Do("at 60 60", "press U", "wait 0.2");
             Assert.Contains("Deer rests inside a Beast Totem: press E on a totem to take it out.", Said);
             Do("at 0 3", "look Evremex_TotemPiece", "press U", "wait 3");
-            Assert.NotNull(Host.Game.Nearest("Deer"));
+            Character first = Near<Character>("Deer");
+            // another favourite, called: the one taken out is no longer this player's and stays
+            Favourite(204, 200);
+            Do("click Yes", "wait 0.2", "at 220 210", "wait 1", "press U", "wait 3");
+            Assert.True(first != null);
         }
 
         [Fact] // ten of a kind at most
