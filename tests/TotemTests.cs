@@ -265,7 +265,8 @@ namespace Tests
             Do("at 60 60", "press U", "wait 0.2");
             Assert.Contains("Deer rests inside a Beast Totem: press E on a totem to take it out.", Said);
             Do("at 0 3", "look Evremex_TotemPiece", "press U", "wait 3");
-            Character first = Near<Character>("Deer");
+            GameObject first = Host.Game.Nearest("Deer");
+            Assert.NotNull(first);
             // another favourite, called: the one taken out is no longer this player's and stays
             Favourite(204, 200);
             Do("click Yes", "wait 0.2", "at 220 210", "wait 1", "press U", "wait 3");
